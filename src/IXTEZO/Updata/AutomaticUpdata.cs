@@ -50,6 +50,24 @@ namespace IXTEZO.Updata
         {
             this.CurUpdata = CurUpdata;
         }
+        public void SetNextVersions(List<UpdataEntity> NextVersion)
+        {
+            _NextVersion = NextVersion;
+        }
+        public void SetVersion(string Version)
+        {
+            _Version = Version;
+        }
+        /// <summary>
+        /// 传入更新文件，值为"||"分隔的文件信息
+        /// </summary>
+        public void SetUpdateFiles(Dictionary<string, string> UpdateFiles)
+        {
+            foreach (var file in UpdateFiles)
+            {
+                this.UpdateFiles[file.Key] = StringUtls.Split(file.Value, "||");
+            }
+        }
         /// <summary>
         /// 获取更新类型前缀
         /// </summary>

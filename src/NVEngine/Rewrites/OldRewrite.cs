@@ -118,7 +118,11 @@ namespace NVEngine.Rewrites
             if (path.IndexOf(rewriteurlext) > 0 && Rewrites.Count > 0)
             {
                 OldRewrite rewrite = Rewrites[path] as OldRewrite;
-                if (rewrite == null)
+                if (rewrite != null)
+                {
+                    context.RewritePath(ResolveUrl(context.Request.ApplicationPath, isMobile ? rewrite.McTo : rewrite.PcTo));
+                }
+                else
                 {
                     //循环获得符合的规则
                     foreach (DictionaryEntry de in Rewrites)
@@ -133,7 +137,7 @@ namespace NVEngine.Rewrites
                             Regex r = new Regex(rewrite.Url, RegexOptions.IgnoreCase);
                             if (r.IsMatch(path))
                             {
-                                string newPath = ResolveUrl(context.Request.ApplicationPath, r.Replace(context.Request.Path, isMobile ? rewrite.PcTo : rewrite.McTo));
+                                string newPath = ResolveUrl(context.Request.ApplicationPath, r.Replace(context.Request.Path, isMobile ? rewrite.McTo : rewrite.PcTo));
                                 context.Trace.Write("ModuleRewriter", "Rewriting URL to " + newPath);
                                 context.RewritePath(newPath);
                                 break;
@@ -141,7 +145,7 @@ namespace NVEngine.Rewrites
                         }
                         else if (path.Equals(de.Key))
                         {
-                            context.RewritePath(ResolveUrl(context.Request.ApplicationPath, isMobile ? rewrite.PcTo : rewrite.McTo));
+                            context.RewritePath(ResolveUrl(context.Request.ApplicationPath, isMobile ? rewrite.McTo : rewrite.PcTo));
                             break;
                         }
                     }

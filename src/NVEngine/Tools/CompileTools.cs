@@ -250,7 +250,7 @@ namespace NVEngine.Tools
         {
             #region 获取WSDL描述文本
             //获取WSDL 
-            WebClient wc = new WebClient();
+            System.Net.WebClient wc = new System.Net.WebClient();
             // "?WSDL" is appended as-is, so the url must not already carry a query string.
             Stream stream = wc.OpenRead(url + "?WSDL");//访问的webservic地址，后面加“？WSDL”直接在浏览器打开看一看吧。
             ServiceDescription sd = ServiceDescription.Read(stream);

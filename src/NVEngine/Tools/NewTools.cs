@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Web;
 using BlueCrystal.Data;
-using BlueCrystal.IO.Settings;
 
 namespace NVEngine.Tools
 {

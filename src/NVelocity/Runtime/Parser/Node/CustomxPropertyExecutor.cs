@@ -17,6 +17,8 @@ namespace NVelocity.Runtime.Parser.Node
         /// </summary>
         private static readonly Dictionary<String, object> Enums = new Dictionary<string, object>();
 
+        private object value;
+
         protected Introspector introspector;
 
         public CustomEnumValueExecutor(IRuntimeLogger r, Introspector i, System.Type type, String propertyName)
@@ -36,7 +38,7 @@ namespace NVelocity.Runtime.Parser.Node
                     // lookups for the same key return null without logging again.
                     value = Enum.Parse(type, propertyName, true);
                 }
-                catch (Exception e)
+                catch (System.Exception e)
                 {
                     runtimeLogger.Error(String.Format("EnumValueExecutor: {0}",e));
                 }
@@ -52,6 +54,43 @@ namespace NVelocity.Runtime.Parser.Node
         public override Object Execute(Object o)
         {
             return value;
+        }
+    }
+
+    /// <summary>
+    /// Reads a public property; a name that is not found is retried with its first letter
+    /// upper-cased.
+    /// </summary>
+    public class CustomxPropertyExecutor : AbstractExecutor
+    {
+        protected Introspector introspector;
+
+        public CustomxPropertyExecutor(IRuntimeLogger r, Introspector i, System.Type type, String propertyName)
+        {
+            runtimeLogger = r;
+            introspector = i;
+            Discover(type, propertyName);
+        }
+
+        protected internal virtual void Discover(System.Type type, String propertyName)
+        {
+            try
+            {
+                property = introspector.GetProperty(type, propertyName);
+                if (property == null && propertyName.Length > 0)
+                {
+                    property = introspector.GetProperty(type, propertyName.Substring(0, 1).ToUpper() + propertyName.Substring(1));
+                }
+            }
+            catch (System.Exception e)
+            {
+                runtimeLogger.Error("PROGRAMMER ERROR : PropertyExecutor() : " + e);
+            }
+        }
+
+        public override Object Execute(Object o)
+        {
+            return property == null ? null : property.GetValue(o, null);
         }
     }
 
@@ -84,7 +123,7 @@ namespace NVelocity.Runtime.Parser.Node
                 }
 
             }
-			catch (Exception e)
+			catch (System.Exception e)
 			{
 				runtimeLogger.Error("PROGRAMMER ERROR : BooleanPropertyExecutor() : " + e);
 			}
