@@ -287,7 +287,7 @@ namespace NVEngine.Tools
 
             // These references are the only ones the generated SOAP proxy code is given.
             cplist.ReferencedAssemblies.Add("System.dll");
-            cplist.ReferencedAssemblies.Add("System.XML.dll");
+            cplist.ReferencedAssemblies.Add("System.Xml.dll");
             cplist.ReferencedAssemblies.Add("System.Web.Services.dll");
             cplist.ReferencedAssemblies.Add("System.Data.dll");
 
