@@ -491,7 +491,7 @@ namespace IXTEZO.Updata
                 {
                     if (files.Length > 0)
                     {
-                        string version = "\\" + CurUpdata.Version.Replace(".", "_") + "\\";
+                        string version = Path.DirectorySeparatorChar + CurUpdata.Version.Replace(".", "_") + Path.DirectorySeparatorChar;
                         int index = files[0].LastIndexOf(version);
                         LocCurBackup = Context.Server.MapPath(CurBackup).Trim('\\') + "\\";
                         if (!Directory.Exists(LocCurBackup))
@@ -532,7 +532,7 @@ namespace IXTEZO.Updata
                                 if (File.Exists(desPath))
                                 {
                                     var newpath = LocCurBackup + cursor + ".bak";
-                                    int ind = newpath.LastIndexOf('\\');
+                                    int ind = newpath.LastIndexOf(Path.DirectorySeparatorChar);
                                     if (ind > 0)
                                     {
                                         var dir = newpath.Substring(0, ind + 1);

@@ -48,11 +48,7 @@ namespace IXTEZO.Utls
                             return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(data, 0, data.Length));
                     }
                 }
-                catch (FormatException)
-                {
-                    return string.Empty;
-                }
-                catch (CryptographicException)
+                catch (Exception)
                 {
                     return string.Empty;
                 }

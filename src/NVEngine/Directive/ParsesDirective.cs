@@ -125,7 +125,7 @@ namespace NVEngine.Directive
         {    
             ///解析传入的参数的值        
             object val;
-            if (!AssertNodeHasValue(node, context,out val))
+            if (!AssertTemplateStack(context) || !AssertNodeHasValue(node, context,out val))
             {
                 return false;
             }            

@@ -209,6 +209,7 @@ namespace NVEngine.Directive
                                         pi.SetValue(ctrl, v, null);
                                         break;
                                     case "bool":
+                                    case "boolean":
                                         pi.SetValue(ctrl, ComUtls.ParseBool(value.ToString(), false), null);
                                         break;
                                     case "datetime":
