@@ -72,7 +72,14 @@ static class Program
     {
         lock (hostLock)
         {
-            if (host == null || host == dead)
+            if (host != null && host == dead)
+            {
+                // Mono 6.8 can crash (SIGSEGV in mono_domain_free) when a new AppDomain starts work while the
+                // old one is still being freed; give the unloader time to finish first.
+                Thread.Sleep(2000);
+                host = null;
+            }
+            if (host == null)
                 host = (Host)ApplicationHost.CreateApplicationHost(typeof(Host), "/", sitePath);
             return host;
         }

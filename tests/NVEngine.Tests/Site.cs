@@ -77,15 +77,18 @@ namespace NVEngine.Tests
             doc.Save(file);
         }
 
-        public Answer Get(string path, string host = null, string agent = null)
+        public Answer Get(string path, string host = null, string agent = null, string cookie = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(Url(path));
             request.AllowAutoRedirect = false;
+            request.KeepAlive = false;
             request.Timeout = 120000;
             if (host != null)
                 request.Host = host;
             if (agent != null)
                 request.UserAgent = agent;
+            if (cookie != null)
+                request.Headers["Cookie"] = cookie;
             HttpWebResponse response;
             try
             {
