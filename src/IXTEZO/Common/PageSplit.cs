@@ -22,7 +22,7 @@ namespace IXTEZO.Common
             UrlPattern = urlPattern;
         }
 
-        public int PageCount
+        private int PageCount
         {
             get { return PageSize > 0 ? (RecordCount + PageSize - 1) / PageSize : 0; }
         }

@@ -5,7 +5,7 @@ using NVEngine.Tools;
 namespace IXTEZO.Admin.Tools
 {
     /// <summary>
-    /// The kind of site, from the SiteType setting.
+    /// The kind of site, from the SiteTypeEnum setting.
     /// </summary>
     public enum SiteType
     {
@@ -50,7 +50,7 @@ namespace IXTEZO.Admin.Tools
             get
             {
                 SiteType type;
-                return Enum.TryParse(NewTools.GetAppWebConfig("SiteType"), true, out type) ? type : SiteType.Chinese;
+                return Enum.TryParse(NewTools.GetAppWebConfig("SiteTypeEnum"), true, out type) ? type : SiteType.Chinese;
             }
         }
     }
