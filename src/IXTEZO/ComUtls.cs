@@ -51,13 +51,11 @@ namespace IXTEZO
         }
         public static void AddCache(string key, object value)
         {
-            if (value != null)
-                HttpRuntime.Cache.Insert(key, value);
+            HttpRuntime.Cache.Insert(key, value);
         }
         public static void AddCache(string key, object value, DateTime absoluteExpiration)
         {
-            if (value != null)
-                HttpRuntime.Cache.Insert(key, value, null, absoluteExpiration, Cache.NoSlidingExpiration);
+            HttpRuntime.Cache.Insert(key, value, null, absoluteExpiration, Cache.NoSlidingExpiration);
         }
         public static void RemoveCache(string key)
         {

@@ -46,7 +46,7 @@ namespace IXTEZO.Utls
         public static void WriteFile(string path, string text)
         {
             string folder = Path.GetDirectoryName(path);
-            if (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
+            if (!string.IsNullOrEmpty(folder))
                 Directory.CreateDirectory(folder);
             File.WriteAllText(path, text, Encoding.UTF8);
         }

@@ -46,13 +46,10 @@ namespace NVEngine.Tools
         }
 
         /// <summary>
-        /// Saves the file at url to path, creating its folder.
+        /// Saves the file at url to path.
         /// </summary>
         public void DownloadFile(string url, string path)
         {
-            string folder = System.IO.Path.GetDirectoryName(path);
-            if (!string.IsNullOrEmpty(folder))
-                System.IO.Directory.CreateDirectory(folder);
             using (System.Net.WebClient client = new System.Net.WebClient())
             {
                 client.DownloadFile(url, path);
