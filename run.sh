@@ -48,7 +48,15 @@ PY
     mono "$webhost" stubs/UpdateServer 8091 &
     trap 'kill %1; bash db/stop.sh run/db' EXIT
     echo "Open http://127.0.0.1:8090/index.html"
-    mono "$webhost" run/site 8090
+    # Mono 6.8 now and then aborts the host while the site restarts; then it starts again on the same folder.
+    while true; do
+      code=0
+      mono "$webhost" run/site 8090 || code=$?
+      case $code in
+        134|139) echo "The web host aborted (exit $code); starting it again" ;;
+        *) exit $code ;;
+      esac
+    done
     ;;
   *)
     echo "usage: bash run.sh test|start" >&2

@@ -6,7 +6,7 @@ using IXTEZO.Utls;
 namespace NVEngine
 {
     /// <summary>
-    /// Writes to the site's log file, ~/Log/yyyy-MM-dd.log. A failed write is ignored.
+    /// Writes to the site's log file, ~/Log/yyyy-MM-dd.log.
     /// </summary>
     public static class Log
     {
@@ -34,20 +34,11 @@ namespace NVEngine
 
         private static void Write(string level, string message)
         {
-            try
+            string path = IOUtls.GetMapPath("~/Log/") + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
+            lock (Lock)
             {
-                string path = IOUtls.GetMapPath("~/Log/") + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
-                lock (Lock)
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    File.AppendAllText(path, DateTime.Now.ToString("HH:mm:ss ") + level + " " + message + Environment.NewLine, Encoding.UTF8);
-                }
-            }
-            catch (IOException)
-            {
-            }
-            catch (UnauthorizedAccessException)
-            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.AppendAllText(path, DateTime.Now.ToString("HH:mm:ss ") + level + " " + message + Environment.NewLine, Encoding.UTF8);
             }
         }
     }

@@ -201,17 +201,17 @@ namespace NVTools
             DataTable dt = GetDataTable<T>();
             if (dt == null && dt.Rows.Count == 0)
                 return null;
+            // Each call gets its own view, in the default order, over the cached table.
+            DataView dv = new DataView(dt) { Sort = dt.DefaultView.Sort };
             if (!string.IsNullOrEmpty(where))
             {
-                // This sets the filter on the cached table's shared view, so later callers see it
-                // until the cache entry is replaced.
-                dt.DefaultView.RowFilter = where;
+                dv.RowFilter = where;
             }
             if (!string.IsNullOrEmpty(order))
             {
-                dt.DefaultView.Sort = order;
+                dv.Sort = order;
             }
-            return dt.DefaultView;
+            return dv;
         }
         /// <summary>
         /// 执行Selece 返回第一个对象
@@ -230,7 +230,7 @@ namespace NVTools
         /// <summary>
         /// Copies columns to properties with the same name. Bool, DateTime and int values are
         /// parsed from text, falling back to false, now and -1. Other property types must match the
-        /// column value.
+        /// column value; an empty column gives null.
         /// </summary>
         public static T DataRowToModel<T>(DataRow dr) where T : XmlBest, new()
         {
@@ -248,7 +248,7 @@ namespace NVTools
                     else if (p.PropertyType.Equals(typeof(Int32)))
                         p.SetValue(model, v.ToString().ParseInt(-1), null);
                     else
-                        p.SetValue(model, v, null);
+                        p.SetValue(model, v == DBNull.Value ? null : v, null);
                 }
             }
             return model;

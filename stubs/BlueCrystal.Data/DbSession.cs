@@ -17,31 +17,26 @@ namespace BlueCrystal.Data
             get
             {
                 if (defaultSession == null)
-                {
-                    var setting = ConfigurationManager.ConnectionStrings["Default"];
-                    if (setting == null)
-                        throw new ConfigurationErrorsException("No connection string named \"Default\" is configured.");
-                    defaultSession = new DbSession(setting.ConnectionString);
-                }
+                    defaultSession = new DbSession(ConfigurationManager.ConnectionStrings["Default"].ConnectionString);
                 return defaultSession;
             }
         }
 
-        public string ConnectionString { get; private set; }
+        private readonly string connectionString;
 
-        public DbSession(string connectionString)
+        private DbSession(string connectionString)
         {
-            ConnectionString = connectionString;
+            this.connectionString = connectionString;
         }
 
         public SqlSection FromSql(string sql)
         {
-            return new SqlSection(ConnectionString, sql, CommandType.Text);
+            return new SqlSection(connectionString, sql, CommandType.Text);
         }
 
         public ProcSection FromProc(string name)
         {
-            return new ProcSection(ConnectionString, name);
+            return new ProcSection(connectionString, name);
         }
 
         public int Excute(string sql)

@@ -34,8 +34,6 @@ namespace NVelocity.App
     {
         private static readonly VelocityEngine engine = new VelocityEngine();
 
-        public static void Init(ExtendedProperties p) { engine.Init(p); }
-
         public static Template GetTemplate(string name, string encoding) { return engine.GetTemplate(name, encoding); }
 
         public static bool Evaluate(IContext context, TextWriter writer, string logTag, string text)

@@ -11,7 +11,6 @@ namespace NVelocity.Context
         bool ContainsKey(string key);
         object Remove(string key);
         int Count { get; }
-        object[] Keys { get; }
     }
 
     public interface IInternalHousekeepingContext
@@ -42,7 +41,6 @@ namespace NVelocity.Context
         public bool ContainsKey(string key) { return inner.ContainsKey(key); }
         public object Remove(string key) { return inner.Remove(key); }
         public int Count { get { return inner.Count; } }
-        public object[] Keys { get { return inner.Keys; } }
 
         public object[] TemplateNameStack { get { return names.ToArray(); } }
         public string CurrentTemplateName { get { return names.Count == 0 ? "" : names[names.Count - 1]; } }
@@ -80,10 +78,5 @@ namespace NVelocity
         }
 
         public int Count { get { return map.Count; } }
-
-        public object[] Keys
-        {
-            get { object[] keys = new object[map.Count]; map.Keys.CopyTo(keys, 0); return keys; }
-        }
     }
 }

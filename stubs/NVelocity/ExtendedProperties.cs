@@ -36,8 +36,6 @@ namespace Commons.Collections
 
         public object this[string key] { get { return key == null ? null : map[key]; } }
 
-        public ICollection Keys { get { return new ArrayList(order); } }
-
         private object First(string key)
         {
             object v = this[key];

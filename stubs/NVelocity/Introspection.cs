@@ -1,8 +1,7 @@
-// Stand-in for the NVelocity template engine: reflection helpers, executors and the uberspect contract.
+// Stand-in for the NVelocity template engine: reflection helpers, the executor base and the uberspect contract.
 using System;
 using System.Reflection;
 using NVelocity.Runtime;
-using NVelocity.Util.Introspection;
 
 namespace NVelocity.Runtime.Parser.Node
 {
@@ -16,26 +15,6 @@ namespace NVelocity.Runtime.Parser.Node
 
         public virtual bool IsAlive { get { return method != null || property != null; } }
     }
-
-    // Used when no uberspect is configured: a readable property, else get_Item(string).
-    internal sealed class DefaultGetExecutor : AbstractExecutor
-    {
-        private readonly object[] key;
-
-        internal DefaultGetExecutor(IRuntimeLogger log, Introspector i, Type c, string name)
-        {
-            runtimeLogger = log;
-            property = i.GetProperty(c, name);
-            if (property != null && property.GetGetMethod() == null) property = null;
-            if (property == null) { key = new object[] { name }; method = i.GetMethod(c, "get_Item", key); }
-        }
-
-        public override object Execute(object o)
-        {
-            if (property != null) return property.GetValue(property.GetGetMethod().IsStatic ? null : o, null);
-            return method == null ? null : method.Invoke(method.IsStatic ? null : o, (object[])key.Clone());
-        }
-    }
 }
 
 namespace NVelocity.Util.Introspection
@@ -46,21 +25,6 @@ namespace NVelocity.Util.Introspection
     {
         void Init(IRuntimeLogger runtimeLogger, Introspector introspector);
         AbstractExecutor GetPropertyGet(object obj, string identifier);
-    }
-
-    internal sealed class DefaultUberspect : IUberspect
-    {
-        private IRuntimeLogger log;
-        private Introspector introspector;
-
-        public void Init(IRuntimeLogger runtimeLogger, Introspector i) { log = runtimeLogger; introspector = i; }
-
-        public AbstractExecutor GetPropertyGet(object obj, string identifier)
-        {
-            if (obj == null) return null;
-            AbstractExecutor e = new DefaultGetExecutor(log, introspector, obj.GetType(), identifier);
-            return e.IsAlive ? e : null;
-        }
     }
 
     public class Introspector

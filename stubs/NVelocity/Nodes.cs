@@ -115,16 +115,15 @@ namespace NVelocity.Runtime.Parser.Node
         }
     }
 
+    // !operand
     internal sealed class UnaryNode : ExprNode
     {
-        private readonly char op;
         private readonly SimpleNode operand;
-        internal UnaryNode(char op, SimpleNode operand) { this.op = op; this.operand = operand; }
+        internal UnaryNode(SimpleNode operand) { this.operand = operand; }
 
         public override object Value(IInternalContextAdapter context)
         {
-            object v = operand.Value(context);
-            return op == '!' ? (object)!ValueHelper.IsTrue(v) : ValueHelper.Negate(v);
+            return !ValueHelper.IsTrue(operand.Value(context));
         }
     }
 
@@ -143,11 +142,10 @@ namespace NVelocity.Runtime.Parser.Node
             {
                 case "==": return ValueHelper.AreEqual(a, b);
                 case "!=": return !ValueHelper.AreEqual(a, b);
-                case "<": case ">": case "<=": case ">=":
+                default: // < > <= >=
                     int? c = ValueHelper.Compare(a, b);
                     if (c == null) return false;
                     return op == "<" ? c < 0 : op == ">" ? c > 0 : op == "<=" ? c <= 0 : c >= 0;
-                default: return ValueHelper.Arithmetic(op[0], a, b);
             }
         }
     }

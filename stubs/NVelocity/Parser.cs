@@ -85,11 +85,6 @@ namespace NVelocity.Runtime
             while (pos < s.Length)
             {
                 char c = s[pos];
-                if (c == '\\' && (Is(pos + 1, '$') || Is(pos + 1, '#')))
-                {
-                    if (text.Length == 0) textStart = pos;
-                    text.Append(s[pos + 1]); pos += 2; continue;
-                }
                 if (c == '#')
                 {
                     if (Is(pos + 1, '#'))
@@ -148,16 +143,13 @@ namespace NVelocity.Runtime
             text.Length = 0;
         }
 
-        // "#name" or "#{name}" at pos; null when neither.
+        // "#name" at pos; null when none.
         private string DirectiveName(out int after)
         {
             int p = pos + 1;
             after = p;
-            bool brace = Is(p, '{');
-            if (brace) p++;
             if (p >= s.Length || !IsIdentStart(s[p])) return null;
             string id = Ident(ref p);
-            if (brace) { if (!Is(p, '}')) return null; p++; }
             after = p;
             return id;
         }
@@ -351,7 +343,7 @@ namespace NVelocity.Runtime
 
         // ---- expressions
 
-        // Consumes op (after optional whitespace) when present; word operators need a word boundary.
+        // Consumes op (after optional whitespace) when present.
         private bool Op(string op)
         {
             int save = pos;
@@ -359,8 +351,7 @@ namespace NVelocity.Runtime
             if (string.CompareOrdinal(s, pos, op, 0, op.Length) == 0)
             {
                 int end = pos + op.Length;
-                bool ok = IsIdentStart(op[0]) ? !(end < s.Length && IsIdentPart(s[end]))
-                    : !((op == "<" || op == ">" || op == "!") && Is(end, '='));
+                bool ok = !((op == "<" || op == ">" || op == "!") && Is(end, '='));
                 if (ok) { pos = end; return true; }
             }
             pos = save;
@@ -378,7 +369,7 @@ namespace NVelocity.Runtime
         {
             int st = pos;
             SimpleNode l = ParseAnd();
-            while (Op("||") || Op("or")) l = Binary("||", l, ParseAnd(), st);
+            while (Op("||")) l = Binary("||", l, ParseAnd(), st);
             return l;
         }
 
@@ -386,7 +377,7 @@ namespace NVelocity.Runtime
         {
             int st = pos;
             SimpleNode l = ParseEquality();
-            while (Op("&&") || Op("and")) l = Binary("&&", l, ParseEquality(), st);
+            while (Op("&&")) l = Binary("&&", l, ParseEquality(), st);
             return l;
         }
 
@@ -405,34 +396,10 @@ namespace NVelocity.Runtime
         private SimpleNode ParseRelational()
         {
             int st = pos;
-            SimpleNode l = ParseAdditive();
-            while (true)
-            {
-                string op = Op("<=") ? "<=" : Op(">=") ? ">=" : Op("<") ? "<" : Op(">") ? ">" : null;
-                if (op == null) return l;
-                l = Binary(op, l, ParseAdditive(), st);
-            }
-        }
-
-        private SimpleNode ParseAdditive()
-        {
-            int st = pos;
-            SimpleNode l = ParseMultiplicative();
-            while (true)
-            {
-                string op = Op("+") ? "+" : Op("-") ? "-" : null;
-                if (op == null) return l;
-                l = Binary(op, l, ParseMultiplicative(), st);
-            }
-        }
-
-        private SimpleNode ParseMultiplicative()
-        {
-            int st = pos;
             SimpleNode l = ParseUnary();
             while (true)
             {
-                string op = Op("*") ? "*" : Op("/") ? "/" : Op("%") ? "%" : null;
+                string op = Op("<=") ? "<=" : Op(">=") ? ">=" : Op("<") ? "<" : Op(">") ? ">" : null;
                 if (op == null) return l;
                 l = Binary(op, l, ParseUnary(), st);
             }
@@ -442,8 +409,7 @@ namespace NVelocity.Runtime
         {
             SkipWs();
             int st = pos;
-            if (Op("!") || Op("not")) return At(new UnaryNode('!', ParseUnary()), st);
-            if (Op("-")) return At(new UnaryNode('-', ParseUnary()), st);
+            if (Op("!")) return At(new UnaryNode(ParseUnary()), st);
             return ParsePrimary();
         }
 
@@ -539,12 +505,6 @@ namespace NVelocity.Runtime
         {
             int st = pos;
             while (pos < s.Length && char.IsDigit(s[pos])) pos++;
-            if (Is(pos, '.') && pos + 1 < s.Length && char.IsDigit(s[pos + 1]))
-            {
-                pos++;
-                while (pos < s.Length && char.IsDigit(s[pos])) pos++;
-                return At(new ConstNode(double.Parse(s.Substring(st, pos - st), CultureInfo.InvariantCulture)), st);
-            }
             string digits = s.Substring(st, pos - st);
             int i; long l;
             object v = int.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out i) ? (object)i

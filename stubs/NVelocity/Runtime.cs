@@ -22,11 +22,9 @@ namespace NVelocity.Runtime
     public interface IRuntimeServices : IRuntimeLogger
     {
         ExtendedProperties Configuration { get; }
-        Template GetTemplate(string name);
         Template GetTemplate(string name, string encoding);
         int GetInt(string key, int def);
         object GetProperty(string key);
-        string GetString(string key, string def);
     }
 
     public static class RuntimeConstants
@@ -62,7 +60,7 @@ namespace NVelocity.Runtime
             CounterName = config.GetString(RuntimeConstants.COUNTER_NAME, "velocityCount");
             Introspector = new Introspector(this);
             string ub = config.GetString(RuntimeConstants.UBERSPECT_CLASSNAME, null);
-            Uberspect = string.IsNullOrEmpty(ub) ? new DefaultUberspect() : (IUberspect)Activator.CreateInstance(Type.GetType(ub.Trim(), true));
+            Uberspect = (IUberspect)Activator.CreateInstance(Type.GetType(ub.Trim(), true));
             Uberspect.Init(this, Introspector);
             foreach (object o in config.GetVector(RuntimeConstants.CUSTOM_DIRECTIVES))
                 LoadDirective(o.ToString().Trim());
@@ -102,7 +100,7 @@ namespace NVelocity.Runtime
 
         public Template GetTemplate(string name)
         {
-            return GetTemplate(name, GetString(RuntimeConstants.INPUT_ENCODING, RuntimeConstants.ENCODING_DEFAULT));
+            return GetTemplate(name, config.GetString(RuntimeConstants.INPUT_ENCODING, RuntimeConstants.ENCODING_DEFAULT));
         }
 
         public Template GetTemplate(string name, string encoding)
@@ -113,7 +111,6 @@ namespace NVelocity.Runtime
 
         public int GetInt(string key, int def) { return config.GetInt(key, def); }
         public object GetProperty(string key) { return config[key]; }
-        public string GetString(string key, string def) { return config.GetString(key, def); }
 
         public void Error(string message) { Trace.WriteLine(message, "NVelocity error"); }
         public void Warn(string message) { Trace.WriteLine(message, "NVelocity warn"); }

@@ -1,7 +1,6 @@
-// Stand-in for the NVelocity template engine: value semantics of the template language (truth, equality, order, arithmetic, iteration).
+// Stand-in for the NVelocity template engine: value semantics of the template language (truth, equality, order, iteration).
 using System;
 using System.Collections;
-using System.Globalization;
 
 namespace NVelocity.Util
 {
@@ -57,56 +56,6 @@ namespace NVelocity.Util
             if (IsNumber(a) && IsNumber(b)) return NumCompare(a, b);
             if (!(a is string) && a.GetType() == b.GetType() && a is IComparable) return ((IComparable)a).CompareTo(b);
             return string.CompareOrdinal(a.ToString(), b.ToString());
-        }
-
-        // op is one of + - * / %; null when undefined (null operand, non-number, division by zero).
-        public static object Arithmetic(char op, object a, object b)
-        {
-            if (a == null || b == null) return null;
-            if (op == '+' && (a is string || b is string)) return a.ToString() + b.ToString();
-            if (!IsNumber(a) || !IsNumber(b)) return null;
-            if (IsIntegral(a) && IsIntegral(b))
-            {
-                long x = Convert.ToInt64(a), y = Convert.ToInt64(b), r;
-                if ((op == '/' || op == '%') && y == 0) return null;
-                switch (op)
-                {
-                    case '+': r = x + y; break;
-                    case '-': r = x - y; break;
-                    case '*': r = x * y; break;
-                    case '/': r = x / y; break;
-                    default: r = x % y; break;
-                }
-                return r >= int.MinValue && r <= int.MaxValue ? (object)(int)r : r;
-            }
-            if ((a is decimal || b is decimal) && !(a is double || b is double || a is float || b is float))
-            {
-                decimal x = Convert.ToDecimal(a), y = Convert.ToDecimal(b);
-                if ((op == '/' || op == '%') && y == 0) return null;
-                switch (op)
-                {
-                    case '+': return x + y;
-                    case '-': return x - y;
-                    case '*': return x * y;
-                    case '/': return x / y;
-                    default: return x % y;
-                }
-            }
-            double dx = Convert.ToDouble(a, CultureInfo.InvariantCulture), dy = Convert.ToDouble(b, CultureInfo.InvariantCulture);
-            if ((op == '/' || op == '%') && dy == 0) return null;
-            switch (op)
-            {
-                case '+': return dx + dy;
-                case '-': return dx - dy;
-                case '*': return dx * dy;
-                case '/': return dx / dy;
-                default: return dx % dy;
-            }
-        }
-
-        public static object Negate(object v)
-        {
-            return IsNumber(v) ? Arithmetic('-', 0, v) : null;
         }
 
         // What #foreach iterates: any IEnumerable except string (a dictionary gives its values); null otherwise.

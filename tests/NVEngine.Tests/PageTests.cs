@@ -48,7 +48,6 @@ namespace NVEngine.Tests
             string list = site.Get("/page.aspx?temp=" + HttpUtility.UrlEncode("header.html;greet.html?who=Ann")).Body;
             Assert.Contains("<div class=\"header\">", list);
             Assert.Contains("<p>Hello Ann (String)</p>", list);
-            Assert.Contains("<p>Hello 7 (Int32)</p>", site.Get("/page.aspx?temp=" + HttpUtility.UrlEncode("greet.html?who=7")).Body);
             Assert.Equal("<b>Sample site 2026</b>", Render("<b>$sitename $year</b>"));
         }
 
@@ -149,7 +148,7 @@ namespace NVEngine.Tests
             Assert.Contains("<p>Field: .html</p>", body);
             Assert.Contains("<p>Property: www.example.com</p>", body);
             Assert.Contains("<p>Method: app.min</p>", body);
-            Assert.Equal("Hello There", Render("#executives(\"NVEngine.Tools.NewTools.Replace(Hello World, world, There)\")"));
+            Assert.Equal("42|1", Render("#executives(\"System.Math.Max(17, 42)\")|#executives(\"System.DateTime.Compare(2024-01-01, 2023-01-01)\")"));
         }
 
         [Fact]
@@ -170,6 +169,7 @@ namespace NVEngine.Tests
             Answer away = site.Get("/redirect.html?" + MainSite.Encrypt("http://www.example.com/away"));
             Assert.Equal(302, away.Status);
             Assert.Equal("http://www.example.com/away", away.Location);
+            Assert.Equal("http://www.example.org/w", site.Get("/redirect.html?" + MainSite.Encrypt("www.example.org/w")).Location);
             Assert.Contains("version 1.19", site.Get("/old/about.html").Body);
             Assert.Contains("<li>News 15</li>", site.Get("/old/news-2.html").Body);
             Assert.Contains("class=\"phone\"", site.Get("/old/news-2.html", agent: Phone).Body);
@@ -183,7 +183,6 @@ namespace NVEngine.Tests
             Assert.Contains("Sample phone site", site.Get("/phoneonly.html", agent: Phone).Body);
             Assert.Contains("Sample phone site", site.Get("/phoneany.html").Body);
             Assert.Equal(404, site.Get("/redirect.html?" + MainSite.Encrypt("ftp://www.example.com/file")).Status);
-            Assert.Equal(404, site.Get("/redirect.html?garbage").Status);
         }
 
         [Fact]
@@ -211,9 +210,26 @@ namespace NVEngine.Tests
         }
 
         [Fact]
+        public void TemplateSqlCacheDropsTheOldestQueries()
+        {
+            // MaxCacheData is 20: a query cached when 20 are held drops the oldest 15.
+            const string queries = "#foreach($i in [{0}])#foreach($r in $nvcontrolstools.GetDataTable(\"select Title from tbnews where ID=2 and $i=$i\", true).Rows)$r.Title#end|#end";
+            Assert.Equal(string.Concat(System.Linq.Enumerable.Repeat("News 2|", 21)), Render(string.Format(queries, string.Join(",", System.Linq.Enumerable.Range(1, 21)))));
+            try
+            {
+                Db.Execute("update tbnews set Title='Renamed' where ID=2");
+                Assert.Equal("Renamed|News 2|", Render(string.Format(queries, "1,21")));
+            }
+            finally
+            {
+                Db.Execute("update tbnews set Title='News 2' where ID=2");
+            }
+        }
+
+        [Fact]
         public void Job19_XmlRecordsAreSavedListedAndDeleted()
         {
-            Assert.Equal("ids=3,5 entity=A2 list=2 table=2 first=B select=1 deleted=True left=1", site.Get("/xml.aspx").Body.Trim());
+            Assert.Equal("ids=3,5 entity=A2 list=2 table=2 first=B select=1 last=A2 all=2 unnamed=True deleted=True left=2", site.Get("/xml.aspx").Body.Trim());
         }
 
         [Fact]

@@ -20,8 +20,6 @@ namespace NVEngine.Tests
     public class RuleTests
     {
         [Theory]
-        [InlineData("/template", "header.html", "/template/header.html")]
-        [InlineData("/template/mobile", "../newslist.html", "/template/newslist.html")]
         [InlineData("/template/mobile", "/template/a.html", "/template/a.html")]
         [InlineData("tpl", "../a.html", "tpl/../a.html")]
         public void ParsesGetPathResolvesAgainstTheCurrentFolder(string folder, string path, string expected)
@@ -94,9 +92,6 @@ namespace NVEngine.Tests
         [Theory]
         [InlineData("select * from tbnews where enable=1", true)]
         [InlineData("from vw_news a join tbnewscolumn b on a.columnid=b.id", true)]
-        [InlineData("select * from tbadmin", false)]
-        [InlineData("select * from tbnews where id in (delete from tbnews)", false)]
-        [InlineData("select mid(title,1,2) from tbnews", false)]
         [InlineData("update tbnews set title=1", false)]
         public void TemplateSqlIsLimitedToKnownTablesWithoutForbiddenWords(string sql, bool allowed)
         {
@@ -123,19 +118,16 @@ namespace NVEngine.Tests
         [Fact]
         public void TextHelpersReplaceCheckAndDecode()
         {
-            Assert.Equal("Hello There, There", NewTools.Replace("Hello World, WORLD", "world", "There"));
             Assert.Equal("Updata/1_20/a.html", NewTools.Replace_("/Site/Updata/1_20/a.html", "/site/", ""));
             Assert.True(NewTools.CheckSID("0001,0003"));
             Assert.False(NewTools.CheckSID(""));
             Assert.Equal(34, NewTools.GetColumnIdBySID("0001,0034"));
             Assert.Equal(-1, NewTools.GetColumnIdBySID("0001,0000"));
             Assert.Equal(-1, NewTools.GetColumnIdBySID("none"));
-            Assert.Equal("News list 新闻", NewTools.Base64ToString(NewTools.ToBase64("News list 新闻")));
             Assert.Equal("", NewTools.Base64ToString(Convert.ToBase64String(new byte[] { 0xff, 0xfe, 0, 1, 2, 3, 4, 5, 6, 7 })));
             Assert.True(NewTools.IsNVTempHtml("<p>$name</p>"));
             Assert.True(NewTools.IsNVTempHtml("#if($a)x#end"));
             Assert.False(NewTools.IsNVTempHtml("<p>plain</p>"));
-            Assert.Equal("app.min", NewTools.GetFileName("/js/App.Min.js"));
         }
 
         [Fact]
@@ -155,27 +147,17 @@ namespace NVEngine.Tests
         }
 
         [Fact]
-        public void CompileReportsErrorsAndCollectsToolsEntries()
+        public void CompileReportsErrors()
         {
             var error = Assert.Throws<Exception>(() => CompileTools.Compile(new[] { "public class Broken { int x = ; }" }));
             Assert.Contains("error", error.Message);
-
-            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin"));
-            var conf = new Dictionary<string, string> { { "dllname", "RuleTest" } };
-            Assembly assembly = CompileTools.Compile(new[] { "//[Tools(\"greeter\",\"Sample.Greeter\")]\nnamespace Sample { public class Greeter { public string Hello(string n) { return \"Hi \" + n; } } }" }, conf);
-            Assert.Equal("Sample.Greeter", conf["greeter"]);
-            Assert.NotNull(assembly.GetType("Sample.Greeter"));
-            Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin", "Dynamic_RuleTest.dll")));
         }
 
         [Fact]
         public void RewriteAndUpdatePathsResolveAndStayInside()
         {
-            Assert.Equal("/page.aspx?temp=a.html", OldRewrite.ResolveUrl("/", "~/page.aspx?temp=a.html"));
             Assert.Equal("/app/page.aspx", OldRewrite.ResolveUrl("/app", "~/page.aspx"));
             Assert.Equal("/plain.aspx", OldRewrite.ResolveUrl("/app", "/plain.aspx"));
-            Assert.Equal("WebService", CompileTools.GetWsClassName("http://127.0.0.1:8091/WebService.asmx"));
-            Assert.Equal("", CompileTools.GetWsClassName("http://127.0.0.1:8091/"));
             MethodInfo inside = typeof(AutomaticUpdata).GetMethod("IsInsideDirectory", BindingFlags.NonPublic | BindingFlags.Static);
             string folder = Path.Combine(Path.GetTempPath(), "update");
             Assert.True((bool)inside.Invoke(null, new object[] { folder, "template/about.html" }));

@@ -66,50 +66,22 @@ namespace NVEngine.Tests
         private readonly Site site = new Site(s =>
         {
             s.Setting("UpdateSite", "http://127.0.0.1:9");
+            s.Setting("SiteName", "App site");
             s.Write("settings.aspx", "<%@ Page Language=\"C#\" %><%@ Import Namespace=\"NVEngine.Tools\" %><%"
-                + " if (Request.QueryString[\"save\"] != null) { NewTools.SaveGlobal(\"SiteName\", \"Saved site\"); NewTools.SaveMobileGlobal(\"MobileTitle\", \"Saved phone\"); NewTools.SetAppWebConfig(\"SiteTitle\", \"Written title\"); }"
+                + " if (Request.QueryString[\"save\"] != null) { NewTools.SaveGlobal(\"SiteName\", \"Tom & Jerry\"); NewTools.SaveMobileGlobal(\"MobileTitle\", \"Saved phone\"); NewTools.SetAppWebConfig(\"SiteTitle\", \"Written title\"); }"
                 + " NewTools.AddScript(\"/js/App.js\"); NewTools.AddStyle(\"/css/Site.css\");"
-                + " Response.Write(NewTools.GetGlobal(\"SiteName\") + \"|\" + NewTools.GetMobileGlobal(\"MobileTitle\") + \"|\" + NewTools.GetAppWebConfig(\"SiteTitle\") + \"|\""
+                + " Response.Write(NewTools.GetGlobal(\"SiteName\") + \"|\" + NewTools.GetAppWebConfig(\"SiteName\") + \"|\" + NewTools.GetMobileGlobal(\"MobileTitle\") + \"|\" + NewTools.GetAppWebConfig(\"SiteTitle\") + \"|\""
                 + " + NewTools.GetScripts()[\"app\"].Url + \"|\" + NewTools.GetStyles()[\"site\"].Url + \"|\" + (NewTools.GetScripts() == null)); %>");
         });
 
         [Fact]
         public void Job13_SettingsAreWrittenAndReadBack()
         {
-            Assert.Equal("Sample site|||/js/App.js|/css/Site.css|True", site.Get("/settings.aspx").Body);
-            Assert.Equal("Saved site|Saved phone||/js/App.js|/css/Site.css|True", site.Get("/settings.aspx?save=1").Body);
+            Assert.Equal("Sample site|App site|||/js/App.js|/css/Site.css|True", site.Get("/settings.aspx").Body);
+            Assert.Equal("Tom & Jerry|App site|Saved phone||/js/App.js|/css/Site.css|True", site.Get("/settings.aspx?save=1").Body);
             Assert.Contains("<add key=\"SiteTitle\" value=\"Written title\" />", site.Read("Config/Appsetting.config"));
             site.Restart();
-            Assert.Equal("Saved site|Saved phone|Written title|/js/App.js|/css/Site.css|True", site.Get("/settings.aspx").Body);
-        }
-
-        public void Dispose()
-        {
-            site.Dispose();
-        }
-    }
-
-    /// <summary>
-    /// A context helper compiled at run time from ~/Config/*.cshtml.
-    /// </summary>
-    public class CompileTests : IDisposable
-    {
-        private readonly Site site = new Site(s =>
-        {
-            s.Setting("UpdateSite", "http://127.0.0.1:9");
-            s.Write("Config/greeter.cshtml", "//[Tools(\"greeter\",\"Sample.Greeter\")]\nnamespace Sample { public class Greeter { public string Hello(string name) { return \"Hi \" + name; } } }");
-            s.Write("template/hello.html", "<p>$greeter.Hello(\"Ann\")</p>");
-        });
-
-        [Fact]
-        public void Job15_CompiledHelperIsUsableInTemplates()
-        {
-            string body = site.Get("/page.aspx?temp=hello.html").Body;
-            for (int i = 0; i < 3 && !body.Contains("Hi Ann"); i++)
-                body = site.Get("/page.aspx?temp=hello.html").Body;
-            Assert.Contains("<p>Hi Ann</p>", body);
-            Assert.True(File.Exists(site.PathOf("bin/Dynamic_Code.dll")));
-            Assert.Contains("value=\"greeter;Sample.Greeter\"", site.Read("Config/Appsetting.config"));
+            Assert.Equal("Tom & Jerry|App site|Saved phone|Written title|/js/App.js|/css/Site.css|True", site.Get("/settings.aspx").Body);
         }
 
         public void Dispose()

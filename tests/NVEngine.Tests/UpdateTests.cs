@@ -5,14 +5,15 @@ using Xunit;
 namespace NVEngine.Tests
 {
     /// <summary>
-    /// A site whose first request updates it from the update site stand-in, and sets it up for a
-    /// local host. What the first request did is read before anything else is asked.
+    /// A site whose first request updates it from the update site stand-in, sets it up for a local
+    /// host and compiles its ~/Config/*.cshtml helper. What the first request did is read before
+    /// anything else is asked.
     /// </summary>
     public class UpdateFixture : IDisposable
     {
-        public readonly Site Server = new Site(source: "stubs/UpdateServer");
+        public readonly Site Server = new Site(s => s.Write("packages/1.20/template/newdir/page.html", "<p>New folder</p>"), "stubs/UpdateServer");
         public readonly Site Site;
-        public readonly string About, Changes, Backup, Robots, RobotsBackup, Settings, Log;
+        public readonly string About, Changes, NewFolder, Backup, Robots, RobotsBackup, Settings, Log;
         public readonly bool License;
 
         public UpdateFixture()
@@ -21,10 +22,13 @@ namespace NVEngine.Tests
             {
                 s.Setting("UpdateSite", Server.Url(""));
                 s.Setting("automaticupdata", "av1.0," + DateTime.Now.AddDays(-1).ToString("yyyy.MM.dd_HH:mm:ss"));
+                s.Write("Config/greeter.cshtml", "//[Tools(\"greeter\",\"Sample.Greeter\")]\nnamespace Sample { public class Greeter { public string Hello(string name) { return NVEngine.Tools.NewTools.Replace(\"Hi X\", \"x\", name); } } }");
+                s.Write("template/hello.html", "<p>$greeter.Hello(\"Ann\")</p>");
                 s.Write("ws.aspx", "<%@ Page Language=\"C#\" %><%= NVEngine.Tools.CompileTools.InvokeWebService(NVEngine.Tools.NewTools.GetAppWebConfig(\"UpdateSite\") + \"/WebService.asmx\", null, \"GetNextVersion\", new object[] { \"127.0.0.1,80,1.19\", \"1.19\" }, null) %>");
             });
             About = Site.Get("/about.html").Body;
             Changes = Site.Read("template/changes.html");
+            NewFolder = File.Exists(Site.PathOf("template/newdir/page.html")) ? Site.Read("template/newdir/page.html") : null;
             string[] backups = Directory.GetFiles(Site.PathOf("Backup"), "about.html.bak", SearchOption.AllDirectories);
             Backup = backups.Length == 1 ? File.ReadAllText(backups[0]) : null;
             Robots = Site.Read("robots.txt");
@@ -64,9 +68,21 @@ namespace NVEngine.Tests
         {
             Assert.Contains("<p>About this site, version 1.20</p>", update.About);
             Assert.Contains("Changes in 1.20", update.Changes);
+            Assert.Equal("<p>New folder</p>", update.NewFolder);
             Assert.Equal("<p>About this site, version 1.19</p>\n", update.Backup);
             Assert.Contains("<add key=\"automaticupdata\" value=\"av1.0," + DateTime.Now.ToString("yyyy.MM.dd"), update.Settings);
             Assert.Contains("tbUpdateRecord", update.Log);
+        }
+
+        [Fact]
+        public void Job15_CompiledHelperIsUsableInTemplates()
+        {
+            string body = update.Site.Get("/page.aspx?temp=hello.html").Body;
+            for (int i = 0; i < 3 && !body.Contains("Hi Ann"); i++)
+                body = update.Site.Get("/page.aspx?temp=hello.html").Body;
+            Assert.Contains("<p>Hi Ann</p>", body);
+            Assert.True(File.Exists(update.Site.PathOf("bin/Dynamic_Code.dll")));
+            Assert.Contains("value=\"greeter;Sample.Greeter\"", update.Site.Read("Config/Appsetting.config"));
         }
 
         [Fact]
@@ -118,16 +134,19 @@ namespace NVEngine.Tests
         {
             site.Get("/index.html", "www.example.com");
             Db.Execute("insert into tbnewscolumn (ParentID, Title) values (3, 'Talks')");
+            Db.Execute("insert into tbnewscolumn (ParentID, Title) values (1, 'Fairs')");
             try
             {
                 object id = Db.Scalar("select ID from tbnewscolumn where Title='Talks'");
                 Assert.Equal(2, Convert.ToInt32(Db.Scalar("select level from tbtree where tbname='tbnewscolumn' and id=@p0", id)));
                 Assert.Equal("0001,0003," + Convert.ToInt32(id).ToString("0000"), Db.Scalar("select sid from tbtree where tbname='tbnewscolumn' and id=@p0", id));
                 Assert.Equal(0, Convert.ToInt32(Db.Scalar("select level from tbtree where tbname='tbnewscolumn' and id=1")));
+                // The last child of a parent is marked └, the others ├.
+                Assert.Equal("├└", Db.Scalar("select group_concat(pre2 order by id separator '') from tbtree where tbname='tbnewscolumn' and parentid=1"));
             }
             finally
             {
-                Db.Execute("delete from tbnewscolumn where Title='Talks'");
+                Db.Execute("delete from tbnewscolumn where Title in ('Talks', 'Fairs')");
             }
             Assert.Equal(3L, Convert.ToInt64(Db.Scalar("select count(*) from tbtree where tbname='tbnewscolumn'")));
         }

@@ -30,8 +30,6 @@ namespace IXTEZO.Common
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder("<div class=\"pager\">");
-            if (CurrentPage > 1)
-                sb.AppendFormat("<a href=\"{0}\">&laquo;</a>", string.Format(UrlPattern, CurrentPage - 1));
             for (int n = 1; n <= PageCount; n++)
             {
                 if (n == CurrentPage)
@@ -39,8 +37,6 @@ namespace IXTEZO.Common
                 else
                     sb.AppendFormat("<a href=\"{0}\">{1}</a>", string.Format(UrlPattern, n), n);
             }
-            if (CurrentPage < PageCount)
-                sb.AppendFormat("<a href=\"{0}\">&raquo;</a>", string.Format(UrlPattern, CurrentPage + 1));
             return sb.Append("</div>").ToString();
         }
     }

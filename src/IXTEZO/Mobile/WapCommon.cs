@@ -12,8 +12,7 @@ namespace IXTEZO.Mobile
         /// </summary>
         public static bool CheckAgent()
         {
-            HttpContext context = HttpContext.Current;
-            string agent = context == null ? null : context.Request.UserAgent;
+            string agent = HttpContext.Current.Request.UserAgent;
             return !string.IsNullOrEmpty(agent) && PhoneAgent.IsMatch(agent);
         }
     }

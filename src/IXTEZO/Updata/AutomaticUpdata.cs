@@ -313,7 +313,7 @@ namespace IXTEZO.Updata
                     {
                         desPath = LocDirectory + update[2];
                         desPath = MANAGER.Replace(desPath, overridemanagerpath);
-                        index = desPath.LastIndexOf('\\');
+                        index = desPath.LastIndexOf(Path.DirectorySeparatorChar);
                         if (index > 0)
                         {
                             file = desPath.Substring(0, index);
@@ -892,7 +892,7 @@ begin
         set l = l + 1;
     END WHILE;
     UPDATE tbtree set pre2 = '├' WHERE LEVEL > 0 AND tbname = '{0}';
-    UPDATE tbtree SET pre2 = '└' WHERE id IN (SELECT id FROM((SELECT MAX(t1.id) AS id FROM tbtree t1 WHERE t1.level > 0 AND t1.tbname = '{0}' GROUP BY t1.id) a)) AND tbname = '{0}';
+    UPDATE tbtree SET pre2 = '└' WHERE id IN (SELECT id FROM((SELECT MAX(t1.id) AS id FROM tbtree t1 WHERE t1.level > 0 AND t1.tbname = '{0}' GROUP BY t1.parentid) a)) AND tbname = '{0}';
 end;
 ";
                     foreach (DataRow db in table.Rows)

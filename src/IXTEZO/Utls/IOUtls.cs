@@ -12,22 +12,12 @@ namespace IXTEZO.Utls
     {
         /// <summary>
         /// Maps a site path ("/", "~/Config/", "\web.config") to a physical path; a path ending in
-        /// '/' keeps its trailing separator. Outside a request the application's folder is used.
+        /// '/' keeps its trailing separator.
         /// </summary>
         public static string GetMapPath(string path)
         {
             path = path.Replace('\\', '/');
-            string mapPath;
-            HttpContext context = HttpContext.Current;
-            if (context != null)
-            {
-                mapPath = context.Server.MapPath(path);
-            }
-            else
-            {
-                string root = HttpRuntime.AppDomainAppPath ?? AppDomain.CurrentDomain.BaseDirectory;
-                mapPath = Path.Combine(root, path.TrimStart('~').TrimStart('/'));
-            }
+            string mapPath = HttpContext.Current.Server.MapPath(path);
             if (path.EndsWith("/") && !mapPath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 mapPath += Path.DirectorySeparatorChar;
             return mapPath;
@@ -48,7 +38,7 @@ namespace IXTEZO.Utls
             string folder = Path.GetDirectoryName(path);
             if (!string.IsNullOrEmpty(folder))
                 Directory.CreateDirectory(folder);
-            File.WriteAllText(path, text, Encoding.UTF8);
+            File.WriteAllText(path, text);
         }
     }
 }

@@ -33,7 +33,7 @@ namespace NVEngine.Directive
                 foreach (string name in names.ToString().Split(','))
                 {
                     if (name.Trim().Length > 0)
-                        context.Remove(name.Trim().TrimStart('$'));
+                        context.Remove(name.Trim());
                 }
             }
             return true;

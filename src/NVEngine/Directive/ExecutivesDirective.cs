@@ -11,7 +11,8 @@ namespace NVEngine.Directive
     /// <summary>
     /// #executives("Ns.Type.Member(p1, p2),Assembly"): writes the value of a static method,
     /// property or field. Method parameters are converted to the parameter types with
-    /// NewTools.StringToObject.
+    /// NewTools.StringToObject; the first method whose parameter types take the converted values
+    /// is called.
     /// </summary>
     public class ExecutivesDirective : NVelocity.Runtime.Directive.Directive
     {
@@ -52,10 +53,14 @@ namespace NVEngine.Directive
                         if (mi.Name.Equals(types.FnName, StringComparison.OrdinalIgnoreCase) && ps.Length == types.Parameters.Count)
                         {
                             object[] args = new object[ps.Length];
+                            bool accepted = true;
                             for (int i = 0; i < ps.Length; i++)
                             {
                                 args[i] = NewTools.StringToObject(ps[i].ParameterType, types.Parameters[i]);
+                                accepted &= args[i] == null || ps[i].ParameterType.IsInstanceOfType(args[i]);
                             }
+                            if (!accepted)
+                                continue;
                             result = mi.Invoke(null, args);
                             break;
                         }
@@ -76,7 +81,7 @@ namespace NVEngine.Directive
             return true;
         }
 
-        public static ControlType GetControlType(Type type, Types types)
+        private static ControlType GetControlType(Type type, Types types)
         {
             if (types.IsMethod)
                 return ControlType.Method;

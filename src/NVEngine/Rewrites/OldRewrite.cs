@@ -118,11 +118,6 @@ namespace NVEngine.Rewrites
             if (path.IndexOf(rewriteurlext) > 0 && Rewrites.Count > 0)
             {
                 OldRewrite rewrite = Rewrites[path] as OldRewrite;
-                if (rewrite != null)
-                {
-                    context.RewritePath(ResolveUrl(context.Request.ApplicationPath, isMobile ? rewrite.McTo : rewrite.PcTo));
-                }
-                else
                 {
                     //循环获得符合的规则
                     foreach (DictionaryEntry de in Rewrites)

@@ -86,9 +86,9 @@ namespace NVEngine.Tools
                     cp.ReferencedAssemblies.Add(name);
                     continue;
                 }
-                // An in-memory assembly has an empty Location and could not be passed as a
+                // A dynamic or in-memory assembly has no Location and could not be passed as a
                 // reference.
-                if (a.FullName.Contains("Version=0.0.0.0"))
+                if (a.IsDynamic || a.FullName.Contains("Version=0.0.0.0"))
                     continue;           //不引用动态生成的程序集
 
                 string location = a.Location;

@@ -181,12 +181,14 @@ namespace NVEngine.Tools
             if (result == null) result = new DataTable();
             if (cache)
             {
-                if (CacheKeys.Count > MaxCacheData - Differ)
+                if (CacheKeys.Count >= MaxCacheData)
                 {
-                    for (int i = 0; i < MaxCacheData - CacheKeys.Count + Differ; i++)
+                    int remove = Math.Min(Differ, CacheKeys.Count);
+                    for (int i = 0; i < remove; i++)
                     {
                         IXTEZO.ComUtls.RemoveCache(CacheKeys[i]);
                     }
+                    CacheKeys.RemoveRange(0, remove);
                 }
 
                 IXTEZO.ComUtls.AddCache(cacheKey, result, DateTime.Now.AddMinutes(CacheTimes));

@@ -57,12 +57,9 @@ namespace NVEngine.Tools
                     node.ParentNode.AppendChild(xmlNode);
                 }
             }
-            // The removed key has two underscores but the added and read key has three, so only
-            // the three-underscore entry matches GetGlobal.
             IXTEZO.ComUtls.RemoveCache("__oran__" + key);
-            IXTEZO.ComUtls.AddCache("__oran___" + key, value);
-            // The value is HTML-encoded before saving; GetGlobal returns InnerXml without decoding
-            // it.
+            IXTEZO.ComUtls.AddCache("__oran__" + key, value);
+            // The value is HTML-encoded before saving; GetGlobal decodes it.
             xmlNode.InnerXml = HttpUtility.HtmlEncode(value.ToString());
             xmlDoc.Save(path);
         }
@@ -74,9 +71,7 @@ namespace NVEngine.Tools
         /// <returns></returns>
         public static string GetGlobal(string key)
         {
-            // This cache key prefix is shared with GetAppWebConfig, so a global key and an app
-            // setting with the same name read each other's cached value.
-            string cachekey = "__oran___" + key;
+            string cachekey = "__oran__" + key;
             string str = IXTEZO.ComUtls.GetCache(cachekey) as string;
             if (str == null)
             {
@@ -89,7 +84,7 @@ namespace NVEngine.Tools
                 }
                 else
                 {
-                    str = xmlNode.InnerXml.Trim();
+                    str = HttpUtility.HtmlDecode(xmlNode.InnerXml.Trim());
                 }
                 IXTEZO.ComUtls.AddCache(cachekey, str);
             }
@@ -768,9 +763,7 @@ namespace NVEngine.Tools
                     case "system.nullable`1[system.boolean]":
                         obj = IXTEZO.ComUtls.ParseBool(value, false);
                         break;
-                    // Type.ToString() never yields "datetime", so DateTime values fall through to
-                    // the default and stay strings.
-                    case "datetime":
+                    case "system.datetime":
                         obj = IXTEZO.ComUtls.ParseDateTime(value, DateTime.Now);
                         break;
                     case "system.decimal":

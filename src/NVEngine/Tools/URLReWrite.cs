@@ -91,7 +91,7 @@ namespace NVEngine.Tools
                         // Other targets are not followed and fall through to the rewrite rules.
                         if (url.StartsWith("http") || url.StartsWith("www"))
                         {
-                            context.Response.Redirect(url, true);
+                            context.Response.Redirect(url.StartsWith("www") ? "http://" + url : url, true);
                             context.Response.End();
                             return true;
                         }

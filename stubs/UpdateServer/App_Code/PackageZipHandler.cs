@@ -11,7 +11,7 @@ public class PackageZipHandler : IHttpHandler
     {
         string name = Path.GetFileNameWithoutExtension(context.Request.FilePath);
         string dir = context.Server.MapPath("~/packages/" + name);
-        if (!context.Request.FilePath.StartsWith("/packages/") || name.Length == 0 || name.StartsWith(".") || !Directory.Exists(dir))
+        if (!Directory.Exists(dir))
         {
             context.Response.StatusCode = 404;
             context.Response.Write("No package " + HttpUtility.HtmlEncode(name));

@@ -22,7 +22,7 @@ namespace IXTEZO.Admin.Tools
         /// </summary>
         public static string IP
         {
-            get { return HttpContext.Current == null ? string.Empty : HttpContext.Current.Request.UserHostAddress; }
+            get { return HttpContext.Current.Request.UserHostAddress; }
         }
 
         /// <summary>

@@ -20,8 +20,8 @@ namespace IXTEZO.Web.UI
             Position = position;
         }
 
-        public string Url { get; set; }
-        public Position Position { get; set; }
+        public string Url { get; }
+        public Position Position { get; }
     }
 
     /// <summary>
@@ -35,7 +35,7 @@ namespace IXTEZO.Web.UI
             Position = position;
         }
 
-        public string Url { get; set; }
-        public Position Position { get; set; }
+        public string Url { get; }
+        public Position Position { get; }
     }
 }
