@@ -72,7 +72,6 @@ namespace NVEngine
             IXTEZO.ComUtls.RemoveCache(HttpCacheKey);
             _CacheInt = -1;
             CustomResourceManagerImpl.Clear();
-            _isDevelopment = null;
         }
         ///<summary>
         /// 清除页面缓存
@@ -121,13 +120,13 @@ namespace NVEngine
             }
             return bs;
         }
-        private static bool? _isDevelopment = null;
         ///<summary>
         /// 是否本地开发环境
         ///</summary>
         public static bool IsDevelopment()
         {
-            if (_isDevelopment == null && HttpContext.Current != null)
+            bool? isDevelopment = null;
+            if (HttpContext.Current != null)
             {
                 string host = HttpContext.Current.Request.Url.Host;
                 string[] locHost = new string[] { ".ixtezo88", "localhost" };
@@ -135,7 +134,7 @@ namespace NVEngine
                 {
                     if (host.IndexOf("10.") == 0 || host.IndexOf("192.") == 0 || host.IndexOf("127.") == 0)
                     {
-                        _isDevelopment = true;
+                        isDevelopment = true;
                     }
                     else
                     {
@@ -144,14 +143,14 @@ namespace NVEngine
                             string key = locHost[i];
                             if (host.IndexOf(key) > -1)
                             {
-                                _isDevelopment = true;
+                                isDevelopment = true;
                                 break;
                             }
                         }
                     }
                 }
             }
-            return true.Equals(_isDevelopment);
+            return true.Equals(isDevelopment);
         }
 
         static object Lock = new object();
@@ -176,7 +175,10 @@ namespace NVEngine
                 //false只是为了生成随机值
                 TemplatDir = TemplatDir + new Random().Next(0, RandomMax);
             }
-            if (!VelocityEngines.TryGetValue(TemplatDir, out vltEngine))
+            bool found;
+            lock (Lock)
+                found = VelocityEngines.TryGetValue(TemplatDir, out vltEngine);
+            if (!found)
             {
                 vltEngine = new VelocityEngine();
                 vltEngine.Init(GetExtendedProperties(isLoc));
@@ -326,7 +328,8 @@ namespace NVEngine
                                         if (!type.IsAbstract)
                                             if (type.IsEnum)
                                             {
-                                                _VelocityContextSet.Add(key[0], type);
+                                                if (!_VelocityContextSet.ContainsKey(key[0]))
+                                                    _VelocityContextSet.Add(key[0], type);
                                             }
                                             else
                                             {
@@ -725,7 +728,7 @@ namespace NVEngine
             bool isOut = false;
             if (curContext != null)
             {
-                isOut = curContext.Request.Url.AbsolutePath.ToLower().Contains(IsOut);
+                isOut = IsOut.Length > 0 && curContext.Request.Url.AbsolutePath.ToLower().Contains(IsOut);
                 vltContext = curContext.Items["vcontext"] as VelocityContext;
             }
             if (vltContext == null)
@@ -903,10 +906,13 @@ namespace NVEngine
                     if (Cache)
                     {
                         if (cs == null) cs = new Hashtable();
-                        object cshtml = cs[Key];
-                        if (cshtml != null)
-                            cs.Remove(Key);
-                        cs.Add(Key, htl);
+                        lock (cs)
+                        {
+                            object cshtml = cs[Key];
+                            if (cshtml != null)
+                                cs.Remove(Key);
+                            cs.Add(Key, htl);
+                        }
                         IXTEZO.ComUtls.AddCache(PageCaches, cs, DateTime.Now.AddMinutes(NVControlsTools.CacheTimes));
                     }
                     else
@@ -966,8 +972,11 @@ namespace NVEngine
                 NVEngine.Tools.WebClient wc = new NVEngine.Tools.WebClient();
                 wc.Encoding = System.Text.Encoding.UTF8;
                 html = wc.OpenRead(website);
-                if (!hs.ContainsKey(key))
-                    hs.Add(key, html);
+                lock (hs)
+                {
+                    if (!hs.ContainsKey(key))
+                        hs.Add(key, html);
+                }
                 IXTEZO.ComUtls.AddCache(HttpCacheKey, hs);
             }
             NVTempHelp.SetPage(vltContext);

@@ -22,6 +22,11 @@ namespace NVTools
         private static string CacheKey = "xml_";
 
         private static TimeSpan CacheDate = TimeSpan.FromDays(10);
+
+        /// <summary>
+        /// Save and Delete change a record file one at a time.
+        /// </summary>
+        private static readonly object WriteLock = new object();
         
         public static DataTable GetDataTable<T>() where T : XmlBest
         {
@@ -107,8 +112,8 @@ namespace NVTools
             }
             catch (Exception ex)
             {
-                // On failure the message is written into the response and null is returned.
-                HttpContext.Current.Response.Write(ex.Message);
+                // On failure the error is logged and null is returned.
+                NVEngine.Log.Error(ex);
             }
             finally
             {
@@ -126,52 +131,56 @@ namespace NVTools
         /// <returns></returns>
         public static int Save<T>(T obj) where T : XmlBest
         {
-            try
+            lock (WriteLock)
             {
-                List<T> nodes = Deserialize<T>();
-
-                if (nodes == null)
+                try
                 {
-                    nodes = new List<T>();
-                }
+                    List<T> nodes = Deserialize<T>();
 
-                // A new ID is the highest ID seen plus 2, starting from 1. Existing IDs 3 and 7
-                // give 9; an empty list gives 3.
-                T n = default(T);
-                int i = 1;
-                bool isSave = true;
-                for (int j = 0; j < nodes.Count; j++)
-                {
-                    n = nodes[j];
-                    // A record with the same ID is replaced in place and keeps its position.
-                    if (n.ID == obj.ID)
+                    // A file that could not be read is not overwritten.
+                    if (nodes == null)
                     {
-                        nodes[j] = obj;
-                        isSave = false;
-                        break;
-
+                        return 0;
                     }
-                    else if (n.ID > i)
+
+                    // A new ID is the highest ID seen plus 2, starting from 1. Existing IDs 3 and 7
+                    // give 9; an empty list gives 3.
+                    T n = default(T);
+                    int i = 1;
+                    bool isSave = true;
+                    for (int j = 0; j < nodes.Count; j++)
                     {
-                        i = n.ID;
-                    }
-                }
-                if (isSave)
-                {
-                    obj.ID = i + 2;
-                    nodes.Add(obj);
-                }
+                        n = nodes[j];
+                        // A record with the same ID is replaced in place and keeps its position.
+                        if (n.ID == obj.ID)
+                        {
+                            nodes[j] = obj;
+                            isSave = false;
+                            break;
 
-                // The whole list is rewritten, then both cache keys are dropped so the next read
-                // comes from the file.
-                SerObject(GetXmlPath(typeof(T)), nodes);
-                HttpContext.Current.Cache.Remove(CacheKey + typeof(T).ToString().ToLower());
-                HttpContext.Current.Cache.Remove(CacheKey + nodes.GetType().ToString().ToLower());
-                return obj.ID;
-            }
-            catch (Exception ex)
-            {
-                return 0;
+                        }
+                        else if (n.ID > i)
+                        {
+                            i = n.ID;
+                        }
+                    }
+                    if (isSave)
+                    {
+                        obj.ID = i + 2;
+                        nodes.Add(obj);
+                    }
+
+                    // The whole list is rewritten, then both cache keys are dropped so the next read
+                    // comes from the file.
+                    SerObject(GetXmlPath(typeof(T)), nodes);
+                    HttpContext.Current.Cache.Remove(CacheKey + typeof(T).ToString().ToLower());
+                    HttpContext.Current.Cache.Remove(CacheKey + nodes.GetType().ToString().ToLower());
+                    return obj.ID;
+                }
+                catch (Exception ex)
+                {
+                    return 0;
+                }
             }
         }
 
@@ -199,7 +208,7 @@ namespace NVTools
         public static DataView Select<T>(string where, string order) where T : XmlBest
         {
             DataTable dt = GetDataTable<T>();
-            if (dt == null && dt.Rows.Count == 0)
+            if (dt == null || dt.Rows.Count == 0)
                 return null;
             // Each call gets its own view, in the default order, over the cached table.
             DataView dv = new DataView(dt) { Sort = dt.DefaultView.Sort };
@@ -260,28 +269,31 @@ namespace NVTools
         /// <returns></returns>
         public static bool Delete<T>(int id) where T : XmlBest
         {
-            try
+            lock (WriteLock)
             {
-                List<T> nodes = Deserialize<T>();
-                // An unknown id still rewrites the file and returns true. A failed read leaves
-                // nodes null, and the catch returns false.
-                for (int i = 0; i < nodes.Count; i++)
+                try
                 {
-                    T n = nodes[i];
-                    if (n.ID == id)
+                    List<T> nodes = Deserialize<T>();
+                    // An unknown id still rewrites the file and returns true. A failed read leaves
+                    // nodes null, and the catch returns false.
+                    for (int i = 0; i < nodes.Count; i++)
                     {
-                        nodes.RemoveAt(i);
-                        break;
+                        T n = nodes[i];
+                        if (n.ID == id)
+                        {
+                            nodes.RemoveAt(i);
+                            break;
+                        }
                     }
+                    SerObject(GetXmlPath(typeof(T)), nodes);
+                    HttpContext.Current.Cache.Remove(CacheKey + typeof(T).ToString().ToLower());
+                    HttpContext.Current.Cache.Remove(CacheKey + nodes.GetType().ToString().ToLower());
+                    return true;
                 }
-                SerObject(GetXmlPath(typeof(T)), nodes);
-                HttpContext.Current.Cache.Remove(CacheKey + typeof(T).ToString().ToLower());
-                HttpContext.Current.Cache.Remove(CacheKey + nodes.GetType().ToString().ToLower());
-                return true;
-            }
-            catch (Exception ex)
-            {
-                return false;
+                catch (Exception ex)
+                {
+                    return false;
+                }
             }
         }
 

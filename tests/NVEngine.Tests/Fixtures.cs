@@ -31,10 +31,16 @@ namespace NVEngine.Tests
             string rules = site.Read("Config/URLOverride.config").Replace("</Rewrites>",
                 "<Rewrite><Url>/echo.html</Url><PcTo><Url>/page.aspx?temp=echo.html</Url></PcTo></Rewrite>"
                 + "<Rewrite><Url>/phoneonly.html</Url><McTo><Url>/page.aspx?temp=M_index.html</Url><NotMatch>true</NotMatch></McTo></Rewrite>"
-                + "<Rewrite><Url>/phoneany.html</Url><McTo><Url>/page.aspx?temp=M_index.html</Url></McTo></Rewrite></Rewrites>");
+                + "<Rewrite><Url>/phoneany.html</Url><McTo><Url>/page.aspx?temp=M_index.html</Url></McTo></Rewrite>"
+                + "<Rewrite><Url>/echoseven.html</Url><PcTo><Url>/page.aspx?temp=echo.html&amp;page=7</Url><Mode>redirect</Mode></PcTo></Rewrite></Rewrites>");
             site.Write("Config/URLOverride.config", rules);
-            site.Write("App_Code/FriendLink.cs", "public class FriendLink : NVTools.XmlBest { public string Name { get; set; } }");
+            // The phone settings name an enum type under a key the site's settings use as well.
+            site.Write("Mobile/Config/Mobile.config", site.Read("Mobile/Config/Mobile.config").Replace("</configs>",
+                "<config key=\"velocitycontextset\">columns;IXTEZO.Web.API.ColumnType</config></configs>"));
+            site.Write("context.aspx", "<%@ Page Language=\"C#\" %><% NVEngine.NVTempHelp.GetVelocityContext().Put(\"who\", \"Ann\"); %><%= NVEngine.NVTempHelp.LoadNVTempByString(\"<p>$who</p>\") %>");
+            site.Write("App_Code/FriendLink.cs", "public class FriendLink : NVTools.XmlBest { public string Name { get; set; } }\npublic class CutLink : NVTools.XmlBest { }");
             site.Write("Config/FriendLink.xml", "<ArrayOfFriendLink />");
+            site.Write("Config/CutLink.xml", "<ArrayOfCutLink><CutLink><ID>3</ID>");
             site.Write("xml.aspx", File.ReadAllText(Path.Combine(Site.Root, "tests", "NVEngine.Tests", "xml.aspx.txt")));
         }
 

@@ -49,6 +49,7 @@ namespace NVEngine.Tests
             Assert.Contains("<div class=\"header\">", list);
             Assert.Contains("<p>Hello Ann (String)</p>", list);
             Assert.Equal("<b>Sample site 2026</b>", Render("<b>$sitename $year</b>"));
+            Assert.Equal("<p>Ann</p>", site.Get("/context.aspx").Body);
         }
 
         [Fact]
@@ -92,6 +93,8 @@ namespace NVEngine.Tests
             string column = site.Get("/page.aspx?temp=" + HttpUtility.UrlEncode("pagecol.html?columntype=news")).Body;
             Assert.Contains("[News 25|Short description 25][News 24|Short description 24][News 23|Short description 23]", column);
             Assert.Contains("<a href=\"/News/2.html\">2</a>", column);
+            // A phone's column type without its own field setting takes the phone's fields.
+            Assert.Equal("[News 25][News 24]", Render("#set($isMobile = true)#set($columntype = \"help\")#paging($rows {\"tbname\": \"vw_news\", \"pagesize\": 2, \"otherfields\": \"Title\"})#foreach($r in $rows)[$r.Title]#end"));
         }
 
         [Fact]
@@ -117,6 +120,10 @@ namespace NVEngine.Tests
             string other = site.Get("/page.aspx?temp=cache.html&part=b").Body;
             Assert.Contains("for part b", other);
             Assert.NotEqual(Regex.Match(first, @"\d{10,}").Value, Regex.Match(other, @"\d{10,}").Value);
+            const string vars = "#set($part = \"{0}\")#set($who = \"Ann\")#cache(\"vars\" 10 $part $who)<$now.Ticks>#end";
+            string a = Render(string.Format(vars, "a"));
+            Assert.Equal(a, Render(string.Format(vars, "a")));
+            Assert.NotEqual(a, Render(string.Format(vars, "b")));
         }
 
         [Fact]
@@ -183,6 +190,7 @@ namespace NVEngine.Tests
             Assert.Contains("Sample phone site", site.Get("/phoneonly.html", agent: Phone).Body);
             Assert.Contains("Sample phone site", site.Get("/phoneany.html").Body);
             Assert.Equal(404, site.Get("/redirect.html?" + MainSite.Encrypt("ftp://www.example.com/file")).Status);
+            Assert.Equal("/page.aspx?temp=echo.html&page=7", site.Get("/echoseven.html").Location);
         }
 
         [Fact]
@@ -229,7 +237,7 @@ namespace NVEngine.Tests
         [Fact]
         public void Job19_XmlRecordsAreSavedListedAndDeleted()
         {
-            Assert.Equal("ids=3,5 entity=A2 list=2 table=2 first=B select=1 last=A2 all=2 unnamed=True deleted=True left=2", site.Get("/xml.aspx").Body.Trim());
+            Assert.Equal("ids=3,5 entity=A2 list=2 table=2 first=B select=1 last=A2 all=2 unnamed=True deleted=True left=2 cut=0,True", site.Get("/xml.aspx").Body.Trim());
         }
 
         [Fact]

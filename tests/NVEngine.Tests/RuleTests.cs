@@ -93,6 +93,8 @@ namespace NVEngine.Tests
         [InlineData("select * from tbnews where enable=1", true)]
         [InlineData("from vw_news a join tbnewscolumn b on a.columnid=b.id", true)]
         [InlineData("update tbnews set title=1", false)]
+        [InlineData("select * from tbnew", false)]
+        [InlineData("select * from tbnews a, tbadmin b where a.id=b.id", false)]
         public void TemplateSqlIsLimitedToKnownTablesWithoutForbiddenWords(string sql, bool allowed)
         {
             Assert.Equal(allowed, NVControlsTools.ProcessSqlStr(sql));
@@ -119,6 +121,7 @@ namespace NVEngine.Tests
         public void TextHelpersReplaceCheckAndDecode()
         {
             Assert.Equal("Updata/1_20/a.html", NewTools.Replace_("/Site/Updata/1_20/a.html", "/site/", ""));
+            Assert.Equal("x/x/x", NewTools.Replace_("Site/site/SITE", "site", "x"));
             Assert.True(NewTools.CheckSID("0001,0003"));
             Assert.False(NewTools.CheckSID(""));
             Assert.Equal(34, NewTools.GetColumnIdBySID("0001,0034"));

@@ -29,8 +29,12 @@ namespace NVEngine.Tests
         [Fact]
         public void Job11_SecondRequestIsServedFromTheCacheUntilCleared()
         {
+            // A developer's request from the local host first; the real host's page still stays
+            // cached longer than the developers' few seconds.
+            site.Get("/page.aspx?temp=clock.html");
             string first = Clock();
             Assert.Matches(@"<p>\d+</p>", first);
+            System.Threading.Thread.Sleep(5000);
             Assert.Equal(first, Clock());
             site.Get("/clear.aspx", Host);
             string fresh = Clock();

@@ -11,7 +11,12 @@ namespace NVEngine.Tests
     /// </summary>
     public class UpdateFixture : IDisposable
     {
-        public readonly Site Server = new Site(s => s.Write("packages/1.20/template/newdir/page.html", "<p>New folder</p>"), "stubs/UpdateServer");
+        public readonly Site Server = new Site(s =>
+        {
+            s.Write("packages/1.20/template/newdir/page.html", "<p>New folder</p>");
+            s.Write("Other.asmx", "<%@ WebService Language=\"C#\" Class=\"Versions\" %>\n"
+                + "public class Versions : System.Web.Services.WebService { [System.Web.Services.WebMethod] public string GetNextVersion(string site, string version) { return \"none after \" + version; } }");
+        }, "stubs/UpdateServer");
         public readonly Site Site;
         public readonly string About, Changes, NewFolder, Backup, Robots, RobotsBackup, Settings, Log;
         public readonly bool License;
@@ -24,7 +29,7 @@ namespace NVEngine.Tests
                 s.Setting("automaticupdata", "av1.0," + DateTime.Now.AddDays(-1).ToString("yyyy.MM.dd_HH:mm:ss"));
                 s.Write("Config/greeter.cshtml", "//[Tools(\"greeter\",\"Sample.Greeter\")]\nnamespace Sample { public class Greeter { public string Hello(string name) { return NVEngine.Tools.NewTools.Replace(\"Hi X\", \"x\", name); } } }");
                 s.Write("template/hello.html", "<p>$greeter.Hello(\"Ann\")</p>");
-                s.Write("ws.aspx", "<%@ Page Language=\"C#\" %><%= NVEngine.Tools.CompileTools.InvokeWebService(NVEngine.Tools.NewTools.GetAppWebConfig(\"UpdateSite\") + \"/WebService.asmx\", null, \"GetNextVersion\", new object[] { \"127.0.0.1,80,1.19\", \"1.19\" }, null) %>");
+                s.Write("ws.aspx", "<%@ Page Language=\"C#\" %><%= NVEngine.Tools.CompileTools.InvokeWebService(NVEngine.Tools.NewTools.GetAppWebConfig(\"UpdateSite\") + \"/\" + (Request[\"asmx\"] ?? \"WebService.asmx\"), null, \"GetNextVersion\", new object[] { \"127.0.0.1,80,1.19\", \"1.19\" }, null) %>");
             });
             About = Site.Get("/about.html").Body;
             Changes = Site.Read("template/changes.html");
@@ -61,6 +66,10 @@ namespace NVEngine.Tests
             Assert.Equal("1||/packages/1.20.zip||Update to version 1.20||1.20||1_20", update.Site.Get("/ws.aspx").Body);
             int hash = url.GetHashCode();
             Assert.True(File.Exists(update.Site.PathOf("bin/Dynamic_WebService_" + (hash < 0 ? -hash + 1000000 : hash) + ".dll")));
+            // A service whose WSDL name is not its file's name.
+            Assert.Equal("none after 1.19", update.Site.Get("/ws.aspx?asmx=Other.asmx").Body);
+            update.Site.Restart();
+            Assert.Equal("none after 1.19", update.Site.Get("/ws.aspx?asmx=Other.asmx").Body);
         }
 
         [Fact]

@@ -23,8 +23,8 @@ namespace NVEngine.Directive
             set { throw new NotSupportedException(); }
         }
         /// <summary>
-        /// Usage: #cache(name minutes [variable-name list]) { body }. At least two children are
-        /// required: the name and the body, which is always the last child.
+        /// Usage: #cache(name minutes [variable-name list] $variables) { body }. At least two
+        /// children are required: the name and the body, which is always the last child.
         /// </summary>
         public override bool Render(IInternalContextAdapter context, TextWriter writer, INode node)
         {
@@ -41,8 +41,8 @@ namespace NVEngine.Directive
             // The value is passed to AddMinutes, so it counts minutes; 14400 keeps an entry for 10
             // days. With only two children it defaults to 30.
             int cachesecond = node.ChildrenCount > 2 ? node.GetChild(1).Value(context).ParseInt(30) : 30;//缓存时间
-            // This argument must evaluate to an ArrayList of context variable names. Anything else
-            // yields null, and no variable part is added to the key.
+            // Arguments three to n identify the entry: a first argument that is an ArrayList names
+            // context variables, and every other argument counts with its own value.
             ArrayList hashCodeList = node.ChildrenCount > 3 ? node.GetChild(2).Value(context) as ArrayList : null;//缓存标识
             INode body = node.GetChild(node.ChildrenCount - 1);//内容
             string bodyStr = body.Literal.Trim();//缓存内容
@@ -50,12 +50,12 @@ namespace NVEngine.Directive
             //缓存标识
             string hashKey = key + "_" + bodyStr.GetHashCode();
             //标识变量处理
-            if (hashCodeList != null && hashCodeList.Count > 0)
+            if (node.ChildrenCount > 3)
             {
                 hashKey += "_";
                 HybridDictionary dic = new HybridDictionary();
                 // A name listed twice keeps a single entry.
-                foreach (string k in hashCodeList)
+                foreach (string k in hashCodeList ?? new ArrayList())
                 {
                     if (!dic.Contains(k))
                     {
@@ -64,6 +64,8 @@ namespace NVEngine.Directive
                     else
                         dic[k] = context[k];
                 }
+                for (int i = hashCodeList == null ? 2 : 3; i < node.ChildrenCount - 1; i++)
+                    dic[node.GetChild(i).Literal] = node.GetChild(i).Value(context);
                 hashKey += UserControlDirective.GetHashCode(string.Empty, dic);
             }
             str = ComUtls.GetCache(hashKey) as string;

@@ -47,7 +47,7 @@ namespace NVEngine.Directive {
             if ((node.ChildrenCount == 0)) {
                 throw new System.NotSupportedException("nvcontrols directive error: 请设置好参数");
             }
-            string name = node.GetChild(0).Value(context).ToString();
+            string name = Convert.ToString(node.GetChild(0).Value(context));
 
             if (string.IsNullOrEmpty(name)) {
                 throw new System.NotSupportedException("nvcontrols directive error: 请设置好参数");

@@ -161,7 +161,7 @@ namespace NVEngine.Directive
                 var idx = "/index.aspx";
                 // "/index.aspx" is cut out of the pattern so a link like "/index.aspx/inde-2.html"
                 // loses the script part.
-                if (urlPatten.IndexOf(idx) > 0)
+                if (urlPatten.IndexOf(idx) > -1)
                 {
                     urlPatten = urlPatten.Replace(idx, "");
                 }
@@ -201,19 +201,19 @@ namespace NVEngine.Directive
             }
             else
             {
-                // With a column type, fields come from per-type settings, so an empty setting
-                // leaves the field list empty.
+                // With a column type, fields come from per-type settings; an empty setting gives
+                // the default fields.
                 if (!string.IsNullOrEmpty(columnType))
                 {
                     if (string.IsNullOrEmpty(sqlFields))
                     {
                         if (isMobile.HasValue && isMobile.Value)
                         {
-                            sqlFields = NewTools.GetMobileGlobal(columnType + "ShowedFields");
+                            sqlFields = NewTools.GetNotNullOrEmpty(NewTools.GetMobileGlobal(columnType + "ShowedFields"), MobileFields);
                         }
                         else
                         {
-                            sqlFields = NewTools.GetAppWebConfig(columnType + "ShowedFields");
+                            sqlFields = NewTools.GetNotNullOrEmpty(NewTools.GetAppWebConfig(columnType + "ShowedFields"), SqlFields);
                         }
                     }
                     sqlOrder = NewTools.GetNotNullOrEmpty(sqlOrder, SqlOrder);

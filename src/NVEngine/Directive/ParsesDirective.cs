@@ -119,7 +119,8 @@ namespace NVEngine.Directive
         /// <summary>
         /// Parameters from the query and the dictionaries go into the context first. The path is
         /// then resolved against the current template's directory, and header, template and footer
-        /// render. Only after that are scoped keys removed and saved values restored.
+        /// render. After that, even when a render fails, scoped keys are removed and saved values
+        /// restored.
         /// </summary>
         public override bool Render(IInternalContextAdapter context, TextWriter writer, INode node)
         {    
@@ -214,6 +215,7 @@ namespace NVEngine.Directive
                 }
             }
             {
+            try
             {
                 #region 修复布局路径
 
@@ -363,7 +365,9 @@ namespace NVEngine.Directive
                     }
                     #endregion
                 }
-
+            }
+            finally
+            {
                 // Remove first, then restore; the reverse order would delete the values just
                 // restored. Keys that existed before get their old values back, and keys that did
                 // not disappear.
@@ -407,7 +411,7 @@ namespace NVEngine.Directive
                     }
                     else if (curPath.IndexOf(nowPath) == 0)
                     {
-                        curPath = curPath.Substring(1);
+                        curPath = curPath.Substring(nowPath.Length);
                     }
                 }
             }

@@ -29,7 +29,8 @@ namespace NVEngine.Directive
             get {
                 if (_UserControlCacheKey == null)
                 {
-                    _UserControlCacheKey = new Dictionary<string, string[]>();
+                    // Filled first, then published, so other requests never see a part of it.
+                    Dictionary<string, string[]> cacheKeys = new Dictionary<string, string[]>();
                     string key = NewTools.GetAppWebConfig("LoadUserControlCacheKey", false);
                     if (!string.IsNullOrEmpty(key))
                     {
@@ -42,11 +43,12 @@ namespace NVEngine.Directive
                                 if (c != null && c.Length == 2)
                                 {
                                     string[] cc = c[1].Split(',');
-                                    _UserControlCacheKey.Add(c[0].ToLower(), cc);
+                                    cacheKeys.Add(c[0].ToLower(), cc);
                                 }
                             }
                         }
                     }
+                    _UserControlCacheKey = cacheKeys;
                 }
                 return _UserControlCacheKey;
             }
@@ -118,7 +120,7 @@ namespace NVEngine.Directive
                     sb.Append(key + "||" + hd[key] + "$$");
                 }
             }
-            return sb.ToString().GetHashCode().ToString();
+            return sb.ToString();
         }
 
         /// <summary>

@@ -30,50 +30,66 @@ namespace NVEngine.Rewrites
         public string RegularKey { get { return regularKey; } set { regularKey = value; } }
 
         private static Hashtable _Rewrites;
+        private static readonly object RewritesLock = new object();
+        /// <summary>
+        /// Loaded once, by one request; others wait and then see the whole table.
+        /// </summary>
         public static Hashtable Rewrites
         {
             get
             {
                 if (_Rewrites == null)
                 {
-                    string rewritePath = NewTools.GetAppWebConfig("OldRewritePath");
-                    int initNumber = string.IsNullOrEmpty(rewritePath) ? 1 : 10;
-                    _Rewrites = System.Collections.Hashtable.Synchronized(new System.Collections.Hashtable(initNumber));
-                    if (_Rewrites.Count > 0) return _Rewrites;
-                    if (initNumber > 1)
+                    lock (RewritesLock)
                     {
-                        string xml = IOUtls.ReadFile(IOUtls.GetMapPath(rewritePath));
-                        XmlDocument xmlDoc = new XmlDocument();
-                        xmlDoc.LoadXml(xml);
-                        XmlNode list = xmlDoc.SelectSingleNode("rewriteRules");
-                        foreach (XmlNode rewriteNode in list.SelectNodes("rewrite"))
+                        if (_Rewrites != null) return _Rewrites;
+                        string rewritePath = NewTools.GetAppWebConfig("OldRewritePath");
+                        int initNumber = string.IsNullOrEmpty(rewritePath) ? 1 : 10;
+                        Hashtable rewrites = System.Collections.Hashtable.Synchronized(new System.Collections.Hashtable(initNumber));
+                        if (rewrites.Count > 0) return rewrites;
+                        // A table that fails to load is published as far as it got, and not loaded again.
+                        try
                         {
-                            OldRewrite rewrite = new OldRewrite();
-                            rewrite.Url = GetAttribute(rewriteNode.Attributes["url"]);
-                            rewrite.PcTo = GetAttribute(rewriteNode.Attributes["to"]).TrimStart('^');
-                            rewrite.McTo = GetAttribute(rewriteNode.Attributes["mcto"]);
-                            string explores = "^~/";
-                            int i = rewrite.Url.IndexOf(explores);
-                            //替换路径
-                            if (i == 0)
+                            if (initNumber > 1)
                             {
-                                rewrite.Url = "^/" + rewrite.Url.Substring(explores.Length);
-                            }
-                            i = rewrite.Url.IndexOf("(\\");
-                            //是否正则替换
-                            if (i > 0 || rewrite.PcTo.IndexOf("$1")>0)
-                            {
-                                rewrite.IsRegular = true;
-                                //获得关键字
-                                if (i > 2)
+                                string xml = IOUtls.ReadFile(IOUtls.GetMapPath(rewritePath));
+                                XmlDocument xmlDoc = new XmlDocument();
+                                xmlDoc.LoadXml(xml);
+                                XmlNode list = xmlDoc.SelectSingleNode("rewriteRules");
+                                foreach (XmlNode rewriteNode in list.SelectNodes("rewrite"))
                                 {
-                                    rewrite.regularKey = rewrite.Url.Substring(0, i).TrimStart('^').ToLower();
+                                    OldRewrite rewrite = new OldRewrite();
+                                    rewrite.Url = GetAttribute(rewriteNode.Attributes["url"]);
+                                    rewrite.PcTo = GetAttribute(rewriteNode.Attributes["to"]).TrimStart('^');
+                                    rewrite.McTo = GetAttribute(rewriteNode.Attributes["mcto"]);
+                                    string explores = "^~/";
+                                    int i = rewrite.Url.IndexOf(explores);
+                                    //替换路径
+                                    if (i == 0)
+                                    {
+                                        rewrite.Url = "^/" + rewrite.Url.Substring(explores.Length);
+                                    }
+                                    i = rewrite.Url.IndexOf("(\\");
+                                    //是否正则替换
+                                    if (i > 0 || rewrite.PcTo.IndexOf("$1")>0)
+                                    {
+                                        rewrite.IsRegular = true;
+                                        //获得关键字
+                                        if (i > 2)
+                                        {
+                                            rewrite.regularKey = rewrite.Url.Substring(0, i).TrimStart('^').ToLower();
+                                        }
+                                    }
+                                    if(!rewrite.IsRegular)
+                                        rewrite.Url = rewrite.Url.TrimStart('~').TrimEnd('$').ToLower();
+
+                                    rewrites.Add(rewrite.Url, rewrite);
                                 }
                             }
-                            if(!rewrite.IsRegular)
-                                rewrite.Url = rewrite.Url.TrimStart('~').TrimEnd('$').ToLower();
-
-                            _Rewrites.Add(rewrite.Url, rewrite);
+                        }
+                        finally
+                        {
+                            _Rewrites = rewrites;
                         }
                     }
                 }
@@ -118,6 +134,10 @@ namespace NVEngine.Rewrites
             if (path.IndexOf(rewriteurlext) > 0 && Rewrites.Count > 0)
             {
                 OldRewrite rewrite = Rewrites[path] as OldRewrite;
+                // A plain rule found by its key applies at once; otherwise the rules are tried in turn.
+                if (rewrite != null)
+                    context.RewritePath(ResolveUrl(context.Request.ApplicationPath, isMobile ? rewrite.McTo : rewrite.PcTo));
+                else
                 {
                     //循环获得符合的规则
                     foreach (DictionaryEntry de in Rewrites)

@@ -77,82 +77,92 @@ namespace NVEngine.Rewrites
                     {
                         string path = "/Config/URLOverride.config";
                         if (_Rewrites.Count > 0) return _Rewrites;
-                        _Rewrites.Add(path,null);
-                        string xml = IOUtls.ReadFile(IOUtls.GetMapPath(path));
-                        XmlDocument xmlDoc = new XmlDocument();
-                        if (NewTools.IsNVTempHtml(xml))
+                        // Filled first, then published, so other requests never read a part of it; a file
+                        // that fails to load leaves the rules read so far, and is not read again.
+                        Dictionary<string, Rewrite> rewrites = new Dictionary<string, Rewrite>();
+                        rewrites.Add(path,null);
+                        try
                         {
-                            try
+                            string xml = IOUtls.ReadFile(IOUtls.GetMapPath(path));
+                            XmlDocument xmlDoc = new XmlDocument();
+                            if (NewTools.IsNVTempHtml(xml))
                             {
-                                VelocityContext mcontext = new VelocityContext();
-                                NVTempHelp.SetVelocityContext(mcontext);
-                                xml = NVTempHelp.GetHtmlByString(xml, mcontext);
-                            }
-                            catch (Exception e) { Log.Error(e); }
+                                try
+                                {
+                                    VelocityContext mcontext = new VelocityContext();
+                                    NVTempHelp.SetVelocityContext(mcontext);
+                                    xml = NVTempHelp.GetHtmlByString(xml, mcontext);
+                                }
+                                catch (Exception e) { Log.Error(e); }
 
-                        }
-                        xmlDoc.LoadXml(xml);
-                        XmlNode list = xmlDoc.SelectSingleNode("Rewrites");
-                        Type tRewrite = typeof(Rewrite);
-                        Type tRewriteSub = typeof(Rewrite.RewriteSub);
-                        Dictionary<string, PropertyInfo> ps = new Dictionary<string, PropertyInfo>();
-                        foreach (XmlNode rewriteNode in list.SelectNodes("Rewrite"))
-                        {
-                            Rewrite rewrite = new Rewrite();
-                            foreach (XmlNode subNode in rewriteNode.ChildNodes)
+                            }
+                            xmlDoc.LoadXml(xml);
+                            XmlNode list = xmlDoc.SelectSingleNode("Rewrites");
+                            Type tRewrite = typeof(Rewrite);
+                            Type tRewriteSub = typeof(Rewrite.RewriteSub);
+                            Dictionary<string, PropertyInfo> ps = new Dictionary<string, PropertyInfo>();
+                            foreach (XmlNode rewriteNode in list.SelectNodes("Rewrite"))
                             {
-                                string key = subNode.Name.ToLower();
-                                string value = subNode.InnerXml.Trim();
-                                PropertyInfo pi = null;
-                                string psKey = "Rewrite_" + key;
-                                if (ps.ContainsKey(psKey))
+                                Rewrite rewrite = new Rewrite();
+                                foreach (XmlNode subNode in rewriteNode.ChildNodes)
                                 {
-                                    pi = ps[psKey];
-                                }
-                                else
-                                {
-                                    pi = tRewrite.GetProperty(key, BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
-                                    if (pi != null)
-                                        ps.Add(psKey, pi);
-                                }
-                                if (pi != null)
-                                {
-                                    if (key.Equals("pcto") || key.Equals("mcto"))
+                                    string key = subNode.Name.ToLower();
+                                    string value = subNode.InnerXml.Trim();
+                                    PropertyInfo pi = null;
+                                    string psKey = "Rewrite_" + key;
+                                    if (ps.ContainsKey(psKey))
                                     {
-                                        RewriteSub sub = new RewriteSub();
-                                        foreach (XmlNode sNode in subNode.ChildNodes)
-                                        {
-                                            string subKey = sNode.Name.ToLower();
-                                            string subValue = sNode.InnerXml.Trim();
-                                            PropertyInfo subPi = null;
-                                            string subPsKey = "RewriteSub_" + subKey;
-                                            if (ps.ContainsKey(subPsKey))
-                                            {
-                                                subPi = ps[subPsKey];
-                                            }
-                                            else
-                                            {
-                                                subPi = tRewriteSub.GetProperty(subKey, BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
-                                                if (subPi != null)
-                                                    ps.Add(subPsKey, subPi);
-                                            }
-                                            if (subPi != null)
-                                            {
-                                                SetValue(subPi, sub, subValue);
-                                            }
-                                        }
-                                        SetValue(pi, rewrite, sub);
+                                        pi = ps[psKey];
                                     }
                                     else
                                     {
-                                        SetValue(pi, rewrite, value);
+                                        pi = tRewrite.GetProperty(key, BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
+                                        if (pi != null)
+                                            ps.Add(psKey, pi);
+                                    }
+                                    if (pi != null)
+                                    {
+                                        if (key.Equals("pcto") || key.Equals("mcto"))
+                                        {
+                                            RewriteSub sub = new RewriteSub();
+                                            foreach (XmlNode sNode in subNode.ChildNodes)
+                                            {
+                                                string subKey = sNode.Name.ToLower();
+                                                string subValue = sNode.InnerText.Trim();
+                                                PropertyInfo subPi = null;
+                                                string subPsKey = "RewriteSub_" + subKey;
+                                                if (ps.ContainsKey(subPsKey))
+                                                {
+                                                    subPi = ps[subPsKey];
+                                                }
+                                                else
+                                                {
+                                                    subPi = tRewriteSub.GetProperty(subKey, BindingFlags.IgnoreCase | BindingFlags.Instance | BindingFlags.Public);
+                                                    if (subPi != null)
+                                                        ps.Add(subPsKey, subPi);
+                                                }
+                                                if (subPi != null)
+                                                {
+                                                    SetValue(subPi, sub, subValue);
+                                                }
+                                            }
+                                            SetValue(pi, rewrite, sub);
+                                        }
+                                        else
+                                        {
+                                            SetValue(pi, rewrite, value);
+                                        }
                                     }
                                 }
+                                string keys = rewrite.Url.ToLower();
+                                if (rewrites.ContainsKey(keys))
+                                    rewrites.Remove(keys);
+                                rewrites.Add(keys, rewrite);
                             }
-                            string keys = rewrite.Url.ToLower();
-                            if (_Rewrites.ContainsKey(keys))
-                                _Rewrites.Remove(keys);
-                            _Rewrites.Add(keys, rewrite);
+                        }
+                        finally
+                        {
+                            _Rewrites = rewrites;
                         }
                     }
                 }

@@ -34,10 +34,12 @@ namespace NVEngine.Tools
             get {
                 if (_StringToHashCode == null)
                 {
-                    _StringToHashCode = new Hashtable();
-                    _StringToHashCode.Add("http://service-a.example:88/WebService.asmx", 495631890);
-                    _StringToHashCode.Add("http://service-b.example:88/WebService.asmx", 7851622);
-                    _StringToHashCode.Add("http://service-c.example:88/WebService.asmx", 242047408);
+                    // Filled first, then published, so other callers never see a part of it.
+                    Hashtable hashCodes = new Hashtable();
+                    hashCodes.Add("http://service-a.example:88/WebService.asmx", 495631890);
+                    hashCodes.Add("http://service-b.example:88/WebService.asmx", 7851622);
+                    hashCodes.Add("http://service-c.example:88/WebService.asmx", 242047408);
+                    _StringToHashCode = hashCodes;
                 }
                 return _StringToHashCode;
             }
@@ -183,9 +185,12 @@ namespace NVEngine.Tools
             if (t == null)
             {
                 t = Types.FindTypeInCurrentDomain(type);
-                if (t != null && !TypeCaches.ContainsKey(type))
+                lock (TypeCaches)
                 {
-                    TypeCaches.Add(type, t);
+                    if (t != null && !TypeCaches.ContainsKey(type))
+                    {
+                        TypeCaches.Add(type, t);
+                    }
                 }
             }
             return t;
@@ -197,14 +202,17 @@ namespace NVEngine.Tools
         /// <param name="type_"></param>
         public static void SetCacheType(string type, Type type_)
         {
-            Type t = TypeCaches[type] as Type;
-            if (t == null)
+            lock (TypeCaches)
             {
-                TypeCaches.Add(type, type_);
-            }
-            else
-            {
-                TypeCaches[type] = type_;
+                Type t = TypeCaches[type] as Type;
+                if (t == null)
+                {
+                    TypeCaches.Add(type, type_);
+                }
+                else
+                {
+                    TypeCaches[type] = type_;
+                }
             }
         }
         /// <summary>
@@ -250,10 +258,11 @@ namespace NVEngine.Tools
         {
             #region 获取WSDL描述文本
             //获取WSDL 
-            System.Net.WebClient wc = new System.Net.WebClient();
+            ServiceDescription sd;
+            using (System.Net.WebClient wc = new System.Net.WebClient())
             // "?WSDL" is appended as-is, so the url must not already carry a query string.
-            Stream stream = wc.OpenRead(url + "?WSDL");//访问的webservic地址，后面加“？WSDL”直接在浏览器打开看一看吧。
-            ServiceDescription sd = ServiceDescription.Read(stream);
+            using (Stream stream = wc.OpenRead(url + "?WSDL"))//访问的webservic地址，后面加“？WSDL”直接在浏览器打开看一看吧。
+                sd = ServiceDescription.Read(stream);
             // The ref parameter is overwritten with the name of the first service in the WSDL.
             classname = sd.Services[0].Name;
             #endregion
@@ -342,15 +351,17 @@ namespace NVEngine.Tools
             string fullClassName = @namespace + "." + classname;
             Type type = GetTypeCache(fullClassName);
             //以当前目录的WebService DLL文件为基础下，key  要是 WebService 开始
-            if (type == null && !File.Exists(IOUtls.GetMapPath(DllFolder+ CompileDllPrefix + dllname+ ".dll")))
+            if (type == null)
             {
                 //缓存中没有类型，通过动态代码生成
-                Assembly asm = CompileWebService(@namespace, url, ref classname, dllname);
+                // A DLL written before whose class goes by the WSDL's name is not written again: the
+                // proxy is compiled in memory.
+                Assembly asm = CompileWebService(@namespace, url, ref classname, File.Exists(IOUtls.GetMapPath(DllFolder+ CompileDllPrefix + dllname+ ".dll")) ? string.Empty : dllname);
                 if (asm != null)
                 {
-                    // The lookup ignores case, and it throws instead of returning null when the
-                    // class is missing.
-                    type = asm.GetType(fullClassName, true, true);
+                    // The class is the service named in the WSDL; the lookup ignores case, and it
+                    // throws instead of returning null when the class is missing.
+                    type = asm.GetType(@namespace + "." + classname, true, true);
                     SetCacheType(fullClassName, type);
                 }
             }

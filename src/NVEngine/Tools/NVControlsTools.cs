@@ -13,7 +13,11 @@ namespace NVEngine.Tools
     {
         #region 缓存
         public const string CACHEKEY = "_SQL_CACHE_KEY__";
-        private static readonly Regex TabNameRegex = new Regex(@"(from|join)\s+(\S*)", RegexOptions.IgnoreCase);
+        /// <summary>
+        /// The table list after from or join: "tbnews a, tbnewscolumn as b" in group 2.
+        /// </summary>
+        private static readonly Regex TabNameRegex = new Regex(@"(from|join)\s+([^\s,]+(?:\s+(?:as\s+)?(?!join\b)\w+)?(?:\s*,\s*[^\s,]+(?:\s+(?:as\s+)?(?!join\b)\w+)?)*)", RegexOptions.IgnoreCase);
+        private static readonly object CacheKeysLock = new object();
         public static readonly string ExecutableTabName = string.Concat(
             "|tbproduct|tbproductcolumn|tbproject|tbprojectcolumn|tbnews|tbnewscolumn|tbagent|tbagentcolumn|tbhelp|",
             "tbhelpcolumn|tbad|tbvideo|tbvideocolumn|tbdownload|tbdownloadcolumn|tbagentapply|tbcomment|tbtag|",
@@ -55,8 +59,8 @@ namespace NVEngine.Tools
                 string[] tabNames = pnCode.Split(',');
                 for (int i = 0, len = tabNames.Length; i < len; i++)
                 {
-                    string tabName = tabNames[i];
-                    if(ExecutableTabName.IndexOf(tabName)==-1 && tabName.IndexOf("tbgeneration_")==-1)
+                    string tabName = Regex.Split(tabNames[i].Trim(), @"\s+")[0];
+                    if((ExecutableTabName + "|").IndexOf("|" + tabName + "|")==-1 && tabName.IndexOf("tbgeneration_")!=0)
                         return false;
                 }
             }
@@ -181,18 +185,21 @@ namespace NVEngine.Tools
             if (result == null) result = new DataTable();
             if (cache)
             {
-                if (CacheKeys.Count >= MaxCacheData)
+                lock (CacheKeysLock)
                 {
-                    int remove = Math.Min(Differ, CacheKeys.Count);
-                    for (int i = 0; i < remove; i++)
+                    if (CacheKeys.Count >= MaxCacheData)
                     {
-                        IXTEZO.ComUtls.RemoveCache(CacheKeys[i]);
+                        int remove = Math.Min(Differ, CacheKeys.Count);
+                        for (int i = 0; i < remove; i++)
+                        {
+                            IXTEZO.ComUtls.RemoveCache(CacheKeys[i]);
+                        }
+                        CacheKeys.RemoveRange(0, remove);
                     }
-                    CacheKeys.RemoveRange(0, remove);
-                }
 
-                IXTEZO.ComUtls.AddCache(cacheKey, result, DateTime.Now.AddMinutes(CacheTimes));
-                CacheKeys.Add(cacheKey);
+                    IXTEZO.ComUtls.AddCache(cacheKey, result, DateTime.Now.AddMinutes(CacheTimes));
+                    CacheKeys.Add(cacheKey);
+                }
             }
             return result;
         }

@@ -23,14 +23,14 @@ namespace NVEngine.Tools
         private const string MOBILE_FORMAT = "/configs/config[@key='{0}']";
 
         private const string APPSETTING_CONFIG_PATH = "~/config/Appsetting.config";
-        private const string APPSETTING_FORMAT = "/appSettings/add[@key='{0}']";
+        private const string APPSETTING_FORMAT = "//appSettings/add[@key='{0}']";
 
         #endregion
 
         /// <summary>
-        /// Not anchored, so any string that contains a digit passes CheckSID.
+        /// The whole SID: numbers separated by commas, such as "0001,0003".
         /// </summary>
-        public static System.Text.RegularExpressions.Regex SIDRegex = new System.Text.RegularExpressions.Regex("\\d+(,\\d+)*");
+        public static System.Text.RegularExpressions.Regex SIDRegex = new System.Text.RegularExpressions.Regex("^\\d+(,\\d+)*$");
 
 
         /// <summary>
@@ -191,7 +191,7 @@ namespace NVEngine.Tools
             System.Xml.XmlNode xmlNode = xmlDoc.SelectSingleNode(string.Format(APPSETTING_FORMAT, key));
             if (xmlNode == null)
             {
-                var node = xmlDoc.SelectSingleNode("/appSettings/add");
+                var node = xmlDoc.SelectSingleNode("//appSettings/add");
                 if (node != null)
                 {
                     xmlNode = node.Clone();
@@ -726,20 +726,21 @@ namespace NVEngine.Tools
         }
 
         /// <summary>
-        /// Case-insensitive replace: each match's original casing is replaced in src, and the
-        /// lower-cased copy is masked with '#' so the loop advances. An empty val causes an
-        /// infinite loop.
+        /// Case-insensitive replace: each match, in any casing, is replaced in src and in its
+        /// lower-cased copy, and the search goes on after the inserted text.
         /// </summary>
         public static string Replace_(string src, string rp, string val)
         {
             string temp = src.ToLower();
             string rp_temp = rp.ToLower();
             int index = -1;
-            while ((index = temp.IndexOf(rp_temp)) > -1)
+            int start = 0;
+            while ((index = temp.IndexOf(rp_temp, start)) > -1)
             {
                 string ss = src.Substring(index, rp_temp.Length);
-                src = src.Replace(ss, val);
-                temp = temp.Replace(ss.ToLower(), "#".PadLeft(val.Length, '#'));
+                src = src.Substring(0, index) + val + src.Substring(index + ss.Length);
+                temp = temp.Substring(0, index) + val.ToLower() + temp.Substring(index + ss.Length);
+                start = index + val.Length;
             }
             return src;
         }

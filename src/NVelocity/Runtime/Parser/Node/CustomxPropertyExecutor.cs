@@ -30,7 +30,10 @@ namespace NVelocity.Runtime.Parser.Node
         protected internal virtual void Discover(System.Type type, String propertyName)
         {
             var key = type.FullName + "_" + propertyName;
-            if (!Enums.TryGetValue(key, out value))
+            bool found;
+            lock (Enums)
+                found = Enums.TryGetValue(key, out value);
+            if (!found)
             {
                 try
                 {
