@@ -338,8 +338,9 @@ namespace NVEngine
                                                     object o = Activator.CreateInstance(type);
                                                     _VelocityContextSet.Add(key[0], o);
                                                 }
-                                                catch
+                                                catch (Exception ex)
                                                 {
+                                                    Log.Error(ex);
                                                 }
                                             }
                                 }
@@ -532,7 +533,7 @@ namespace NVEngine
                     if (!string.IsNullOrEmpty(str)) return str;
                 }
             }
-            string[] paths = path.Split(';');
+            string[] paths = path.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             if (paths == null || paths.Length == 0)
             {
                 return string.Empty;

@@ -79,6 +79,20 @@ namespace NVEngine.Tests
 
         public Answer Get(string path, string host = null, string agent = null, string cookie = null)
         {
+            try
+            {
+                return Send(path, host, agent, cookie);
+            }
+            catch (WebException e) when (e.Response == null && process.WaitForExit(60000) && (process.ExitCode == 134 || process.ExitCode == 139))
+            {
+                // Mono 6.8 now and then aborts the host while the site restarts; as run.sh start does, start it again.
+                Start();
+                return Send(path, host, agent, cookie);
+            }
+        }
+
+        private Answer Send(string path, string host, string agent, string cookie)
+        {
             var request = (HttpWebRequest)WebRequest.Create(Url(path));
             request.AllowAutoRedirect = false;
             request.KeepAlive = false;

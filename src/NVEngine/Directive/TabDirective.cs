@@ -133,7 +133,7 @@ namespace NVEngine.Directive
                     {
                         // The optional second argument names the target variable; a leading '$'
                         // and whitespace are removed, and the default is "currows".
-                        string slot = node.ChildrenCount > 1 ? node.GetChild(1).Value(context) as string : "currows";
+                        string slot = Convert.ToString((node.ChildrenCount > 1 ? node.GetChild(1).Value(context) : null) ?? "currows");
                         context.Put(slot.Trim().TrimStart('$'), table.Rows);
                     }
                 }
