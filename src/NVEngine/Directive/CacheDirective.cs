@@ -37,10 +37,10 @@ namespace NVEngine.Directive
             if (node.ChildrenCount < 2)
                 throw new NotSupportedException("cache directive error: 请设置参数！");
             INode keyNode = node.GetChild(0);
-            string key = "NVCache_" + keyNode.Value(context).ToString().Trim();//缓存名称
+            string key = NVTempHelp.NVCache + keyNode.Value(context).ToString().Trim();//缓存名称
             // The value is passed to AddMinutes, so it counts minutes; 14400 keeps an entry for 10
             // days. With only two children it defaults to 30.
-            int cachesecond = node.ChildrenCount > 2 ? node.GetChild(1).Value(context).ParseInt(30) : 30;//缓存时间
+            int cacheMinutes = node.ChildrenCount > 2 ? node.GetChild(1).Value(context).ParseInt(30) : 30;//缓存时间
             // Arguments three to n identify the entry: a first argument that is an ArrayList names
             // context variables, and every other argument counts with its own value.
             ArrayList hashCodeList = node.ChildrenCount > 3 ? node.GetChild(2).Value(context) as ArrayList : null;//缓存标识
@@ -81,7 +81,7 @@ namespace NVEngine.Directive
                 body.Render(context, sw);
                 str = sw.ToString();
             }
-            ComUtls.AddCache(hashKey, str, DateTime.Now.AddMinutes(cachesecond));
+            ComUtls.AddCache(hashKey, str, DateTime.Now.AddMinutes(cacheMinutes));
             writer.Write(str);
             return true;
         }

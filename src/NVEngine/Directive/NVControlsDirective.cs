@@ -44,7 +44,7 @@ namespace NVEngine.Directive {
         public override bool Render(IInternalContextAdapter context, TextWriter writer, INode node) {
             // A missing or empty mark throws instead of returning false, which aborts the whole
             // render.
-            if ((node.ChildrenCount == 0)) {
+            if (node.ChildrenCount == 0) {
                 throw new System.NotSupportedException("nvcontrols directive error: 请设置好参数");
             }
             string name = Convert.ToString(node.GetChild(0).Value(context));
@@ -57,18 +57,18 @@ namespace NVEngine.Directive {
                 Engine = NVTempHelp.GetVelocityEngine(string.Empty);
             }
             ///获取当前控件显示的布局
-            string cachedey = NVControlsTools.CacheKeys + " tbnvcontrols " + name;
-            DataTable dt = IXTEZO.ComUtls.GetCache(cachedey) as DataTable;
-            if ((dt == null)) {
+            string cacheKey = NVControlsTools.CacheKeys + " tbnvcontrols " + name;
+            DataTable dt = IXTEZO.ComUtls.GetCache(cacheKey) as DataTable;
+            if (dt == null) {
                 // Single quotes in the mark are replaced with a typographic quote before it is
                 // spliced into the SQL.
                 dt = BlueCrystal.Data.DbSession.Default.FromSql(string.Format("select * from tbnvcontrols where enable=1 and mark=\'{0}\' order by orderid asc,inputtime asc", name.Replace("\'", "”"))).ToDataTable();
-                IXTEZO.ComUtls.AddCache(cachedey, dt);
+                IXTEZO.ComUtls.AddCache(cacheKey, dt);
             }
             System.Text.StringBuilder strb = new System.Text.StringBuilder("<!--引用的空间库，关键词为“" + name + "”-->");
             bool hastemplate = false;
             // With no rows nothing is written, not even the leading comment.
-            if ((dt.Rows.Count > 0)) {
+            if (dt.Rows.Count > 0) {
                 string outputs;
                 foreach (DataRow row in dt.Rows) {
                     // Rows with a TemplateType other than "1" are always wrapped as templates.
@@ -80,7 +80,7 @@ namespace NVEngine.Directive {
                         hastemplate = true;
                     } else {
                         outputs = row["content"].ToString();
-                        if ((outputs.Contains("$") || outputs.Contains("#"))) {
+                        if (outputs.Contains("$") || outputs.Contains("#")) {
                             hastemplate = true;
                         }
                         strb.Append(outputs);
@@ -114,23 +114,23 @@ namespace NVEngine.Directive {
 
             System.Text.StringBuilder stb_sql = new System.Text.StringBuilder();
             System.Text.StringBuilder stb_key = new System.Text.StringBuilder();
-            if ((!string.IsNullOrEmpty(content) && sql.Contains(":"))) {
-                string[] arraysql_temp = sql.Split(';');
-                string[] arraysql = null;
+            if (!string.IsNullOrEmpty(content) && sql.Contains(":")) {
+                string[] statements = sql.Split(';');
+                string[] pair = null;
 
-                foreach (string exec_sql in arraysql_temp) {
-                    if (!string.IsNullOrEmpty(exec_sql)) {
-                        arraysql = exec_sql.Split(':');
-                        if ((arraysql != null && (arraysql.Length == 2 && (!string.IsNullOrEmpty(arraysql[0]) && !string.IsNullOrEmpty(arraysql[1]))))) {
-                            stb_sql.AppendFormat("#set(${0} = $nvcontrolstools.GetDataTable(\"{1}\",true))\r\n", arraysql[0], arraysql[1].Replace("\"", "\\\""));
-                            stb_key.Append((arraysql[0] + ","));
+                foreach (string statement in statements) {
+                    if (!string.IsNullOrEmpty(statement)) {
+                        pair = statement.Split(':');
+                        if (pair != null && pair.Length == 2 && !string.IsNullOrEmpty(pair[0]) && !string.IsNullOrEmpty(pair[1])) {
+                            stb_sql.AppendFormat("#set(${0} = $nvcontrolstools.GetDataTable(\"{1}\",true))\r\n", pair[0], pair[1].Replace("\"", "\\\""));
+                            stb_key.Append(pair[0] + ",");
                         }
                     }
                 }
             }
-            return (stb_sql.ToString() 
-                        + (content + ("\r\n#clear(\"" 
-                        + (stb_key.ToString().Trim(',') + "\")"))));
+            return stb_sql.ToString() 
+                        + content + "\r\n#clear(\"" 
+                        + stb_key.ToString().Trim(',') + "\")";
         }
 
         /// <summary>

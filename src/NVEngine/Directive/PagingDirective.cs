@@ -20,7 +20,7 @@ namespace NVEngine.Directive
         private static Regex HtmlPageRegex = new Regex(@"-\d+" + Common.ReWriteUrlExt, RegexOptions.IgnoreCase);
         private NPage Page;
         private IInternalContextAdapter Context;
-        private HttpContext Context_;
+        private HttpContext WebContext;
         private static readonly string SqlFields = "ID,Title,SID,ColumnID,ColumnName,PageURL,URL,PhotoPath,PhotoName,ShortDesc,InputTime,ShowTime";
         private static readonly string SqlWhere = "Enable=1 and ShowTime < GETDATE()";
         private static readonly string SqlOrder = "[OrderID] ASC, [InputTime] DESC";
@@ -28,9 +28,9 @@ namespace NVEngine.Directive
 
         private static readonly string MobileFields = "ID,Title,URL,PhotoPath,MPageURL,ShortDesc,sid,PhotoName,MobilePath,width,height";
         private static readonly string ColumnFields = "*";
-        private static readonly string ColumOrderBy = "OrderID Asc,ID Asc";
+        private static readonly string ColumnOrderBy = "OrderID Asc,ID Asc";
 
-        private static readonly string ColumSqlWhere = "Enable=1";
+        private static readonly string ColumnSqlWhere = "Enable=1";
 
         public override string Name
         {
@@ -61,19 +61,18 @@ namespace NVEngine.Directive
                 throw new NotSupportedException("paging directive error: 请设置好参数");
             }
             string keyName = node.GetChild(0).Literal;
-            HybridDictionary param = node.ChildrenCount > 1 ? (node.GetChild(1).Value(context) as HybridDictionary) : null; ;
+            HybridDictionary param = node.ChildrenCount > 1 ? (node.GetChild(1).Value(context) as HybridDictionary) : null;
 
             //初始化默认参数
-            if ((Context_ = HttpContext.Current) == null) return false;
-            Page = new NPage(Context_);
+            if ((WebContext = HttpContext.Current) == null) return false;
+            Page = new NPage(WebContext);
 
             //初始化默认情况
-            int RePage = ComUtls.ParseInt(Page.QS("page"), 1);
+            int currentPage = ComUtls.ParseInt(Page.QS("page"), 1);
             int RecordCount = 0;
-            string urlPatten = GetString("urlPatten", string.Empty);
+            string urlPattern = GetString("urlPatten", string.Empty);
             string columnType = GetString("columntype", string.Empty);
-            int? temp = context.Get("pagesize") as int?;
-            int defaultPageSize = !temp.HasValue ? -1 : temp.Value;
+            int defaultPageSize = (context.Get("pagesize") as int?) ?? -1;
             // The table name defaults to "vw_" plus the column type, or empty when no type is set;
             // an empty name ends rendering with no output.
             string tbName = GetString("columntype", "vw_", string.Empty);
@@ -90,7 +89,7 @@ namespace NVEngine.Directive
             if (param != null)
             {
                 tbName = NewTools.GetHybridDictionaryValue(param, "tbname", tbName);
-                urlPatten = NewTools.GetHybridDictionaryValue(param, "urlrewritepattern", urlPatten);
+                urlPattern = NewTools.GetHybridDictionaryValue(param, "urlrewritepattern", urlPattern);
                 defaultPageSize = NewTools.GetHybridDictionaryValue(param, "pagesize", defaultPageSize);
                 sqlWhere = NewTools.GetHybridDictionaryValue(param, "sqlwhere", sqlWhere);
                 if (string.IsNullOrEmpty(sqlWhere))
@@ -116,11 +115,11 @@ namespace NVEngine.Directive
 
             // A page link pattern is built only when none is given; "{0}" marks where the page
             // number goes.
-            if (string.IsNullOrEmpty(urlPatten))
+            if (string.IsNullOrEmpty(urlPattern))
             {
                 if (string.IsNullOrEmpty(columnType) || autorewrite == true)
                 {
-                    var url = Context_.Request.RawUrl;
+                    var url = WebContext.Request.RawUrl;
                     var rawurl = url.ToLower();
                     var index = url.IndexOf('?');
                     if (index > 0)
@@ -133,11 +132,11 @@ namespace NVEngine.Directive
                         var m = AspxPageRegex.Match(url);
                         if (m.Success)
                         {
-                            urlPatten = AspxPageRegex.Replace(url, "page={0}");
+                            urlPattern = AspxPageRegex.Replace(url, "page={0}");
                         }
                         else
                         {
-                            urlPatten = url + (url.LastIndexOf("?") > 0 ? "&" : "?") + "page={0}";
+                            urlPattern = url + (url.LastIndexOf("?") > 0 ? "&" : "?") + "page={0}";
                         }
                     }
                     else if (rawurl.EndsWith(Common.ReWriteUrlExt))//核心模块的分页
@@ -146,29 +145,29 @@ namespace NVEngine.Directive
                         // suffix gets "-{0}" before the extension.
                         var m = HtmlPageRegex.Match(url);
                         if (m.Success)
-                            urlPatten = HtmlPageRegex.Replace(url, "-{0}" + Common.ReWriteUrlExt);
+                            urlPattern = HtmlPageRegex.Replace(url, "-{0}" + Common.ReWriteUrlExt);
                         else
-                            urlPatten = url.Replace(Common.ReWriteUrlExt, "-{0}" + Common.ReWriteUrlExt);
+                            urlPattern = url.Replace(Common.ReWriteUrlExt, "-{0}" + Common.ReWriteUrlExt);
                     }
                 }
                 else//栏目列表分页
                 {
                     // Column listings use "/type/{0}.ext", e.g. "/news/2.html" when the extension
                     // is ".html".
-                    urlPatten = string.Format("/{1}/{{0}}{0}", Common.ReWriteUrlExt, columnType);
+                    urlPattern = string.Format("/{1}/{{0}}{0}", Common.ReWriteUrlExt, columnType);
                 }
                 //处理这种 /index.aspx/inde-2.html 情况
                 var idx = "/index.aspx";
                 // "/index.aspx" is cut out of the pattern so a link like "/index.aspx/inde-2.html"
                 // loses the script part.
-                if (urlPatten.IndexOf(idx) > -1)
+                if (urlPattern.IndexOf(idx) > -1)
                 {
-                    urlPatten = urlPatten.Replace(idx, "");
+                    urlPattern = urlPattern.Replace(idx, "");
                 }
             }
             //处理表名处理
-            var tbName0 = tbName.ToLower();
-            var columnType0 = columnType.ToLower();
+            var lowerTbName = tbName.ToLower();
+            var lowerColumnType = columnType.ToLower();
 
             var newPageSize = false;
             // -1 means no size was given by the context or the template. The default is then 10 on
@@ -181,7 +180,7 @@ namespace NVEngine.Directive
             }
             // Only a table named for the column type, and not a column table, gets the per-type
             // page size and the extra phone fields.
-            if (!string.IsNullOrEmpty(columnType) && tbName0.IndexOf(columnType0) > -1 && !tbName0.EndsWith("column"))
+            if (!string.IsNullOrEmpty(columnType) && lowerTbName.IndexOf(lowerColumnType) > -1 && !lowerTbName.EndsWith("column"))
             {
                 if (isMobile.HasValue && isMobile.Value)
                 {//触屏版额 需要append白名单
@@ -193,11 +192,11 @@ namespace NVEngine.Directive
                 }
             }
             //优先使用用户自定义的配置
-            if (tbName0.EndsWith("column"))
+            if (lowerTbName.EndsWith("column"))
             {
-                sqlWhere = NewTools.GetNotNullOrEmpty(sqlWhere, ColumSqlWhere);
+                sqlWhere = NewTools.GetNotNullOrEmpty(sqlWhere, ColumnSqlWhere);
                 sqlFields = NewTools.GetNotNullOrEmpty(sqlFields, ColumnFields);
-                sqlOrder = NewTools.GetNotNullOrEmpty(sqlOrder, ColumOrderBy);
+                sqlOrder = NewTools.GetNotNullOrEmpty(sqlOrder, ColumnOrderBy);
             }
             else
             {
@@ -257,11 +256,11 @@ namespace NVEngine.Directive
             }
 
             //单表SID敏感查询
-            var lsqlWhere = sqlWhere.ToLower();
+            var lowerSqlWhere = sqlWhere.ToLower();
             #region 特殊查询
             // The SID filter is added only when the filter has no " sid like" of its own, so a
             // filter the template already wrote is not repeated.
-            if (!string.IsNullOrEmpty(sid) && (lsqlWhere.IndexOf(" sid like") == -1))
+            if (!string.IsNullOrEmpty(sid) && (lowerSqlWhere.IndexOf(" sid like") == -1))
             {
                 string columnName = "";
                 if (useOtherColumns)
@@ -270,13 +269,13 @@ namespace NVEngine.Directive
                     // Product and project tables always use the OtherColumns field; other tables
                     // look up the field name in settings, keyed by the table name without "tb" and
                     // "vw_".
-                    if (tbName0.EndsWith("product") || tbName0.EndsWith("project"))
+                    if (lowerTbName.EndsWith("product") || lowerTbName.EndsWith("project"))
                     {
                         columnName = "OtherColumns";
                     }
                     else
                     {
-                        columnName = NewTools.GetAppWebConfig(tbName0.Replace("tb", "").Replace("vw_", "") + "_othercolumns");
+                        columnName = NewTools.GetAppWebConfig(lowerTbName.Replace("tb", "").Replace("vw_", "") + "_othercolumns");
                     }
                     #endregion
                 }
@@ -315,14 +314,14 @@ namespace NVEngine.Directive
                 // inside names, so the round trip must stay symmetric.
                 sqlWhere = sqlWhere.Replace("and", "####").Trim().Trim(new char[] { '#' }).Replace("####", "and");
                 sqlWhere = NVControlsTools.AndRegex.Replace(sqlWhere, "$1");
-                var dt = NewTools.GetDataTable(defaultPageSize, RePage, tbName, pkID, sqlFields, sqlWhere, sqlOrder, ref RecordCount);
+                var dt = NewTools.GetDataTable(defaultPageSize, currentPage, tbName, pkID, sqlFields, sqlWhere, sqlOrder, ref RecordCount);
                 if (dt.Rows.Count > 0)
                 {
                     #region 构建分页
                     // A pager is built only when there is more than one page, e.g. 45 records at
                     // size 20 gives one, 20 records at size 20 gives none.
                     if (RecordCount > defaultPageSize)
-                        context.Put("pageSplit", new PageSplit(RecordCount, defaultPageSize, RePage, urlPatten));
+                        context.Put("pageSplit", new PageSplit(RecordCount, defaultPageSize, currentPage, urlPattern));
                     #endregion
                     context.Put(key, dt.Rows);
                 }

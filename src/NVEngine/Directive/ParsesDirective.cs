@@ -160,39 +160,39 @@ namespace NVEngine.Directive
             if (node.ChildrenCount > 1)
             {
                 ///增加是否是全局变量的一次模板内的局部变量设定，设置这类才会只被本模板内的变量使用
-                HybridDictionary hd_2 = node.GetChild(1).Value(context) as HybridDictionary;
+                HybridDictionary parameterMap = node.GetChild(1).Value(context) as HybridDictionary;
                 /// true:设置为是全局变量,false:设置为非全局变量
-                if (hd_2 != null)
+                if (parameterMap != null)
                 {
                     // The second argument is a dictionary of parameters. Unless it holds isglobal
                     // equal to "true" in any case, each key's previous non-null value is saved and
                     // the key is removed afterwards. Its values therefore only live during this
                     // include.
-                    object isglobal = hd_2["isglobal"];
-                    bool flag = isglobal != null && isglobal.ToString().ToLower().Equals("true");                   
-                    foreach (string key in hd_2.Keys)
+                    object isglobal = parameterMap["isglobal"];
+                    bool keepValues = isglobal != null && isglobal.ToString().ToLower().Equals("true");                   
+                    foreach (string key in parameterMap.Keys)
                     {
-                        object myobj;
-                        if (!flag)
+                        object oldValue;
+                        if (!keepValues)
                         {                   
                             // A key that had no value before is only removed afterwards, not
                             // restored.
-                            myobj = context[key];
-                            if (myobj != null)
+                            oldValue = context[key];
+                            if (oldValue != null)
                             {
                                 if (!hdVltContext.Contains(key))
                                 {
-                                    hdVltContext.Add(key, myobj);
+                                    hdVltContext.Add(key, oldValue);
                                 }
                                 else
                                 {
-                                    hdVltContext[key] = myobj;
+                                    hdVltContext[key] = oldValue;
                                 }
                             }
 
                             ltParameterKeys.Add(key);
                         }
-                        context.Put(key, hd_2[key]);
+                        context.Put(key, parameterMap[key]);
                     }
                     // isglobal itself is always removed afterwards, even in global mode.
                     ltParameterKeys.Add("isglobal");
@@ -204,17 +204,16 @@ namespace NVEngine.Directive
             {
                 /// ====判定是否有需要手动添加的值
                 /// 
-                HybridDictionary hd_3 = node.GetChild(2).Value(context) as HybridDictionary;
-                if (hd_3 != null)
+                HybridDictionary addedValues = node.GetChild(2).Value(context) as HybridDictionary;
+                if (addedValues != null)
                 {
                     /// 用添加的值判定
-                    foreach (string key in hd_3.Keys)
+                    foreach (string key in addedValues.Keys)
                     {
-                        context.Put(key, hd_3[key]);
+                        context.Put(key, addedValues[key]);
                     }
                 }
             }
-            {
             try
             {
                 #region 修复布局路径
@@ -240,32 +239,32 @@ namespace NVEngine.Directive
                 {
                     arg = GetPath(currentpath.Substring(0, index), arg);                   
                 }
-                var aa = arg.ToLower();
+                var lowerArg = arg.ToLower();
                 // Files whose name starts with "nv" in any case, such as the default
                 // common/nvheader.html, are never wrapped with a default header or footer. This
                 // keeps the default files from including themselves.
-                var check_version = aa.IndexOf("nv") > -1;
-                if (check_version)
+                var isNvFile = lowerArg.IndexOf("nv") > -1;
+                if (isNvFile)
                 {
-                    string l_filename = aa;
-                    int num = aa.LastIndexOf("/");
+                    string fileName = lowerArg;
+                    int num = lowerArg.LastIndexOf("/");
                     if(num>0)
                     {
-                        l_filename=aa.Substring(num + 1);
+                        fileName=lowerArg.Substring(num + 1);
                     }
-                    check_version = l_filename.StartsWith("nv");
+                    isNvFile = fileName.StartsWith("nv");
                 }
                 // Decides whether the mobile or the global default header and footer are used.
-                var ismobile=aa.IndexOf(temppath_mobile) > -1;
+                var ismobile=lowerArg.IndexOf(temppath_mobile) > -1;
                 #endregion
 
                 #region 修复布局文件       
                    
-                if (!check_version)
+                if (!isNvFile)
                 {
                     #region Header
 
-                    if (aa.EndsWith("header.html"))
+                    if (lowerArg.EndsWith("header.html"))
                     {
                         // When addHeader is unset, the default header is suppressed only if the
                         // base path has no slash and no pagetitle is set. Otherwise only an
@@ -326,12 +325,12 @@ namespace NVEngine.Directive
                 }
                 #endregion
 
-                if (!check_version)
+                if (!isNvFile)
                 {
                     #region Footer
                     // Same rules as the header, except that the default footer renders after the
                     // included template.
-                    if (aa.EndsWith("footer.html"))
+                    if (lowerArg.EndsWith("footer.html"))
                     {
                         /// ====判定Footer是否应该显示
 
@@ -380,7 +379,6 @@ namespace NVEngine.Directive
                     context.Put(key, hdVltContext[key]);
                 }
             }           
-            }            
             return true;
         }
 
@@ -437,55 +435,55 @@ namespace NVEngine.Directive
         /// </summary>
         public static string VelocityContextPutParameter(string path, IContext vltContext, HybridDictionary hd, List<string> keys)
         {
-            var line = path.LastIndexOf('?');
+            var queryIndex = path.LastIndexOf('?');
             bool isglobal = false;/// 是否包含全局参数
-            if (line > 0)
+            if (queryIndex > 0)
             {
-                string parameter = path.Substring(line + 1);
-                path = path.Substring(0, line);
+                string parameter = path.Substring(queryIndex + 1);
+                path = path.Substring(0, queryIndex);
                 string[] parameters = parameter.Split('&');
                 if (parameters != null)
                 {
-                    string[] ps_1 = null;
+                    string[] pair = null;
                     foreach (string p in parameters)
                     {
                         if (!string.IsNullOrEmpty(p))
                         {
-                        ps_1 = p.Split('=');
-                        if (ps_1 != null && ps_1.Length == 2)
+                        pair = p.Split('=');
+                        if (pair != null && pair.Length == 2)
                         {
-                            object otheterValue = null;
-                            string parameterName = ps_1[0].ToLower();
-                            string getValue = string.Empty;
-                            otheterValue = ps_1[1];
-                            Match mc = TypeRegex.Match(otheterValue.ToString());
+                            object parameterValue = null;
+                            string parameterName = pair[0].ToLower();
+                            string matched = string.Empty;
+                            parameterValue = pair[1];
+                            Match mc = TypeRegex.Match(parameterValue.ToString());
                             switch (parameterName)
                             {
                                 // The columntype type is found by name at run time. A value not
                                 // matching the pattern stays a string.
-                                case "columntype": if (!string.IsNullOrEmpty(getValue = mc.Groups["columntype"].Value))
+                                case "columntype": if (!string.IsNullOrEmpty(matched = mc.Groups["columntype"].Value))
                                     {
                                         Type type = Types.FindTypeInCurrentDomain("IXTEZO.Web.API.ColumnType");
-                                        otheterValue = Enum.Parse(type, getValue, true);
+                                        parameterValue = Enum.Parse(type, matched, true);
                                     } break;
                                 // Values matching none of the groups stay strings.
                                 default:
-                                    if (!string.IsNullOrEmpty(getValue = mc.Groups["bool"].Value))
+                                    if (!string.IsNullOrEmpty(matched = mc.Groups["bool"].Value))
                                     {
-                                        otheterValue = ComUtls.ParseBool(getValue, false);
+                                        parameterValue = ComUtls.ParseBool(matched, false);
                                     }
-                                    else if (!string.IsNullOrEmpty(getValue = mc.Groups["int"].Value))
+                                    else if (!string.IsNullOrEmpty(matched = mc.Groups["int"].Value))
                                     {
-                                        otheterValue = ComUtls.ParseInt(getValue, 0);
+                                        parameterValue = ComUtls.ParseInt(matched, 0);
                                     }
-                                    else if (!string.IsNullOrEmpty(getValue = mc.Groups["float"].Value))
+                                    else if (!string.IsNullOrEmpty(matched = mc.Groups["float"].Value))
                                     {
-                                        otheterValue = ComUtls.ParseFloat(getValue, 0f);
+                                        parameterValue = ComUtls.ParseFloat(matched, 0f);
                                     }
                                     break;
                             }
 
-                            if (otheterValue != null)
+                            if (parameterValue != null)
                             {
                                 var vltValue = vltContext.Get(parameterName);
                                 ///存储当前的值
@@ -503,10 +501,10 @@ namespace NVEngine.Directive
 
                                 keys.Add(parameterName);
 
-                                vltContext.Put(parameterName, otheterValue);
+                                vltContext.Put(parameterName, parameterValue);
                             }
 
-                            if (!isglobal && parameterName.Equals("isglobal") && otheterValue.ToString().ToLower().Equals("true"))
+                            if (!isglobal && parameterName.Equals("isglobal") && parameterValue.ToString().ToLower().Equals("true"))
                             {
                                 isglobal = true;
                             }

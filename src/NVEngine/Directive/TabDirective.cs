@@ -102,7 +102,7 @@ namespace NVEngine.Directive
                             
                             col = new DataColumn();
                             col.ColumnName = pluralkey;
-                            col.DataType = System.Type.GetType("System.String");
+                            col.DataType = typeof(string);
                             col.AllowDBNull = true;
                             col.DefaultValue = "";
                             table.Columns.Add(col);
@@ -116,12 +116,12 @@ namespace NVEngine.Directive
                 {
                     // Rows come from the first column only: if it holds 3 items and another holds
                     // 5, items 4 and 5 of the other column are dropped.
-                    string[] maxarr = tbDic[colName];
+                    string[] firstValues = tbDic[colName];
                     tbDic.Remove(colName);
-                    for (int index = 0; index < maxarr.Length; index++)
+                    for (int index = 0; index < firstValues.Length; index++)
                     {
                         DataRow row = table.NewRow();
-                        row[colName] = maxarr[index];
+                        row[colName] = firstValues[index];
                         foreach (string key in tbDic.Keys)
                         {
                             row[key] = GetArrByIndex(tbDic[key], index, string.Empty);

@@ -70,12 +70,12 @@ namespace NVEngine.Directive
         {
             if (node.ChildrenCount < 1) throw new NotSupportedException("Usercontrol directive error: 请设置好参数");
             //路径
-            string path = ((SimpleNode)node.GetChild(0)).Value(context).ToString();
+            string path = node.GetChild(0).Value(context).ToString();
             HybridDictionary ht = null;
             bool cache = true;
             if (node.ChildrenCount > 1)
             {
-                object obj = ((SimpleNode)node.GetChild(1)).Value(context);
+                object obj = node.GetChild(1).Value(context);
                 if (obj.ToString().ToLower().Equals("nocache"))
                 {
                     cache = false;
@@ -83,15 +83,14 @@ namespace NVEngine.Directive
                 else
                 {
                     object obj2 = node.GetChild(1).Value(context);
-                    if (obj2 is HybridDictionary)
-                        ht = obj2 as HybridDictionary;
+                    ht = obj2 as HybridDictionary;
                     if (ht != null)
                     {
                         object bcache = ht["nocache"];
                         if (bcache != null && bcache.ToString().Equals("true")) cache = false;
                         if (node.ChildrenCount > 2)
                         {
-                            cache = !((SimpleNode)node.GetChild(2)).Value(context).ToString().Equals("false");
+                            cache = !node.GetChild(2).Value(context).ToString().Equals("false");
                         }
                         ht.Remove("nocache");
                     }
