@@ -274,33 +274,33 @@ namespace NVEngine
             for (int i = 0; i < resourceLoaders.Count; i++)
             {
                 ResourceLoader resourceLoader = this.resourceLoaders[i];
-                Stream RSInputStream = null;
+                Stream stream = null;
 
                 try
                 {
-                    RSInputStream = resourceLoader.GetResourceStream(resourceName);
+                    stream = resourceLoader.GetResourceStream(resourceName);
 
                     // if we get here without an exception, return the class
-                    if (RSInputStream != null)
+                    if (stream != null)
                     {
                         return resourceLoader.GetType().ToString();
                     } 
                 }
 
-                catch (ResourceNotFoundException rnfe)
+                catch (ResourceNotFoundException)
                 {
                     // just move down the list
                 }
 
                 finally
                 {
-                    if (RSInputStream != null)
+                    if (stream != null)
                     {
                         try
                         {
-                            RSInputStream.Close();
+                            stream.Close();
                         }
-                        catch (System.IO.IOException ioe)
+                        catch (System.IO.IOException)
                         {
                             /* noop */
                         }
@@ -361,7 +361,7 @@ namespace NVEngine
                         break;
                     }
                 }
-                catch (ResourceNotFoundException ee)
+                catch (ResourceNotFoundException)
                 {
                 }
             }

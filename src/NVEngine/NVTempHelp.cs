@@ -160,7 +160,7 @@ namespace NVEngine
         ///<summary>
         /// 获取缓存模板引擎
         ///</summary>
-        public static VelocityEngine GetVelocityEngine(string TemplatDir)
+        public static VelocityEngine GetVelocityEngine(string templateDir)
         {
             bool isLoc = IsIxtezoUpdate();
             VelocityEngine vltEngine = null;
@@ -173,20 +173,20 @@ namespace NVEngine
             if (!isLoc)
             {
                 //false只是为了生成随机值
-                TemplatDir = TemplatDir + new Random().Next(0, RandomMax);
+                templateDir = templateDir + new Random().Next(0, RandomMax);
             }
             bool found;
             lock (Lock)
-                found = VelocityEngines.TryGetValue(TemplatDir, out vltEngine);
+                found = VelocityEngines.TryGetValue(templateDir, out vltEngine);
             if (!found)
             {
                 vltEngine = new VelocityEngine();
                 vltEngine.Init(GetExtendedProperties(isLoc));
                 lock (Lock)
                 {
-                    if (!VelocityEngines.ContainsKey(TemplatDir))
+                    if (!VelocityEngines.ContainsKey(templateDir))
                     {
-                        VelocityEngines.Add(TemplatDir, vltEngine);
+                        VelocityEngines.Add(templateDir, vltEngine);
                     }
                 }
             }
@@ -368,7 +368,7 @@ namespace NVEngine
                                         if (k[k.Length - 1].Equals('\''))
                                         {
                                             ovalue = k.Trim('\'');
-                                            goto key0;
+                                            goto putValue;
                                         }
                                     }
                                     int lastIndex = k.LastIndexOf(".");
@@ -436,7 +436,7 @@ namespace NVEngine
                                             }
                                         }
                                     }
-                                key0://反射
+                                putValue://反射
                                     if (ovalue != null)
                                         if (!_VelocityContextSet.ContainsKey(key[0]))
                                             _VelocityContextSet.Add(key[0], ovalue);
@@ -467,11 +467,8 @@ namespace NVEngine
         ///</summary>
         public static void SetVelocityContext(VelocityContext vltContext)
         {
-            int? num = vltContext.Get("VelocityContextCount") as int?;
-            if (num == null)
-                num = -1;
-            int? num2 = num;
-            if (num2 < 6 && num2.HasValue || vltContext.Count < num2 && num2.HasValue)
+            int count = (vltContext.Get("VelocityContextCount") as int?) ?? -1;
+            if (count < 6 || vltContext.Count < count)
             {
                 foreach (string key in VelocityContextSet.Keys)
                 {
@@ -513,10 +510,10 @@ namespace NVEngine
             string cachekey = "";
             if (LoadNVTempCache > 0)
             {
-                string lovalpath = path.ToLower();
+                string lowerPath = path.ToLower();
                 if (keyvalues == null && vltContext == null)
                 {
-                    cachekey = CacheKey + lovalpath;
+                    cachekey = CacheKey + lowerPath;
                 }
                 else
                 {
@@ -524,7 +521,7 @@ namespace NVEngine
                     if (Context != null && Context.Request.QueryString.Count < 4)
                     {
                         string rawUrl = Context.Request.RawUrl.ToLower();
-                        cachekey = CacheKey + rawUrl + lovalpath;
+                        cachekey = CacheKey + rawUrl + lowerPath;
                     }
                 }
                 if (!string.IsNullOrEmpty(cachekey))
@@ -679,20 +676,16 @@ namespace NVEngine
             NVTempHelp.SetPage(vltContext);
             return NVTempHelp.GetHtmlByString(tempStr, vltContext);
         }
-        public static string GetHtmlByString(string TemplatDir, string tempName, string tempStr, VelocityContext vltContext)
+        public static string GetHtmlByString(string templateDir, string tempName, string tempStr, VelocityContext vltContext)
         {
             NVTempHelp.SetVelocityContext(vltContext);
             tempName = string.IsNullOrEmpty(tempName) ? tempStr.GetHashCode().ToString() : tempName;
-            VelocityEngine Engine = NVTempHelp.GetVelocityEngine(TemplatDir);
+            VelocityEngine Engine = NVTempHelp.GetVelocityEngine(templateDir);
             string html = string.Empty;
             using (System.IO.StringWriter writer = new System.IO.StringWriter())
             {
-                try
-                {
-                    Engine.Evaluate(vltContext, writer, tempName, tempStr);
-                    html = NVTempHelp.Compress(writer.GetStringBuilder().ToString(), vltContext);
-                }
-                finally { }
+                Engine.Evaluate(vltContext, writer, tempName, tempStr);
+                html = NVTempHelp.Compress(writer.GetStringBuilder().ToString(), vltContext);
             }
             return html;
         }

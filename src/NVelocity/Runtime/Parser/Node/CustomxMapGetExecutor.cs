@@ -16,14 +16,14 @@ namespace NVelocity.Runtime.Parser.Node
     {
         private readonly object[] arguments = new object[1];
         private string key = string.Empty;
-        private string strType = "";
+        private string typeName = "";
         private string methodName = "";
         public CustomxMapGetExecutor(IRuntimeLogger r, Introspector i, System.Type c, string key)
         {
             this.runtimeLogger = r;
             this.arguments[0] = key;
             this.key = key;
-            strType = c.FullName;
+            typeName = c.FullName;
             methodName = "get_Item";
             this.method = i.GetMethod(c, this.methodName, this.arguments);
         }
@@ -39,7 +39,7 @@ namespace NVelocity.Runtime.Parser.Node
                     // Matches the exact type given at construction. DataRow, DataRowView and
                     // HttpRequest call their indexer directly; subclasses and all other types go
                     // through reflection.
-                    switch (strType)
+                    switch (typeName)
                     {
                         case "System.Data.DataRow":
                             return ((DataRow)o)[key];
