@@ -62,12 +62,12 @@ namespace NVEngine.Rewrites
                                     rewrite.Url = GetAttribute(rewriteNode.Attributes["url"]);
                                     rewrite.PcTo = GetAttribute(rewriteNode.Attributes["to"]).TrimStart('^');
                                     rewrite.McTo = GetAttribute(rewriteNode.Attributes["mcto"]);
-                                    string explores = "^~/";
-                                    int i = rewrite.Url.IndexOf(explores);
+                                    string rootPrefix = "^~/";
+                                    int i = rewrite.Url.IndexOf(rootPrefix);
                                     //替换路径
                                     if (i == 0)
                                     {
-                                        rewrite.Url = "^/" + rewrite.Url.Substring(explores.Length);
+                                        rewrite.Url = "^/" + rewrite.Url.Substring(rootPrefix.Length);
                                     }
                                     i = rewrite.Url.IndexOf("(\\");
                                     //是否正则替换

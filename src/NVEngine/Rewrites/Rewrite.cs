@@ -154,10 +154,10 @@ namespace NVEngine.Rewrites
                                         }
                                     }
                                 }
-                                string keys = rewrite.Url.ToLower();
-                                if (rewrites.ContainsKey(keys))
-                                    rewrites.Remove(keys);
-                                rewrites.Add(keys, rewrite);
+                                string urlKey = rewrite.Url.ToLower();
+                                if (rewrites.ContainsKey(urlKey))
+                                    rewrites.Remove(urlKey);
+                                rewrites.Add(urlKey, rewrite);
                             }
                         }
                         finally
@@ -208,42 +208,41 @@ namespace NVEngine.Rewrites
             int page = 1;
             if (path.EndsWith(Common.ReWriteUrlExt))
             {
-                string path2 = path;
-                if (path2.Contains("-"))
+                string rulePath = path;
+                if (rulePath.Contains("-"))
                 {
                     Match pageMatch = URLReWrite.PageRegex.Match(path);
                     if (pageMatch.Success)
                     {
-                        path2 = path.Replace(pageMatch.Value, Common.ReWriteUrlExt);
+                        rulePath = path.Replace(pageMatch.Value, Common.ReWriteUrlExt);
                         page = IXTEZO.ComUtls.ParseInt(pageMatch.Groups[1].Value, page);
                     }
                 }
-                if (Rewrites.ContainsKey(path2))
+                if (Rewrites.ContainsKey(rulePath))
                 {
-                    Rewrite rewrite = Rewrites[path2];
+                    Rewrite rewrite = Rewrites[rulePath];
                     if (rewrite != null)
                     {
-                        RewriteSub reSB = isMobile ? rewrite.McTo : rewrite.PcTo;
-                        if (reSB == null)
+                        RewriteSub target = isMobile ? rewrite.McTo : rewrite.PcTo;
+                        if (target == null)
                         {
                             if (isMobile)
                             {
-                                reSB = rewrite.PcTo;
+                                target = rewrite.PcTo;
                             }
                             else
                             {
-                                reSB = rewrite.McTo;
+                                target = rewrite.McTo;
                             }
-                            if (reSB != null) 
+                            if (target != null) 
                             {
-                                bool? notMatch = reSB.NotMatch;
-                                if ((notMatch.HasValue ? notMatch.GetValueOrDefault() == true : false) && notMatch.HasValue)
+                                if (target.NotMatch == true)
                                     return false;                               
                             }
                         }
-                        if (reSB != null)
+                        if (target != null)
                         {
-                            string newPath = reSB.Url;
+                            string newPath = target.Url;
                             if (page > 1)
                                 newPath += (newPath.LastIndexOf('?') > 0 ? "&" : "?") + "page=" + page;
 
@@ -253,7 +252,7 @@ namespace NVEngine.Rewrites
                                 newPath += (newPath.IndexOf('?') > 0 ? "&" : "?") + query;
                             }
 
-                            switch (reSB.Mode.ToLower())
+                            switch (target.Mode.ToLower())
                             {
                                 case "rewritepath":
                                     context.RewritePath(newPath);
