@@ -69,11 +69,11 @@ namespace NVEngine.Tools
         /// <returns></returns>
         public static Assembly Compile(string[] codes, Dictionary<string, string> dic)
         {
-            CSharpCodeProvider objICodeCompiler = new CSharpCodeProvider();
+            CSharpCodeProvider compiler = new CSharpCodeProvider();
             CompilerParameters cp = new CompilerParameters();
             AppDomain currentDomain = AppDomain.CurrentDomain;
             Assembly[] assemblies = currentDomain.GetAssemblies();
-            string[] strNoReferencedAssemblies = NoReferencedAssemblies.Split('|');//不允许引用的DLL
+            string[] excludedAssemblies = NoReferencedAssemblies.Split('|');//不允许引用的DLL
 
             #region 引用DLL
             // Every assembly loaded in the AppDomain is referenced, so compiled code can use the
@@ -84,8 +84,7 @@ namespace NVEngine.Tools
                 if (a.GlobalAssemblyCache)
                 {            
                     //全局装配件不需要拷贝
-                    string name = a.Location;
-                    cp.ReferencedAssemblies.Add(name);
+                    cp.ReferencedAssemblies.Add(a.Location);
                     continue;
                 }
                 // A dynamic or in-memory assembly has no Location and could not be passed as a
@@ -94,17 +93,17 @@ namespace NVEngine.Tools
                     continue;           //不引用动态生成的程序集
 
                 string location = a.Location;
-                bool b = true;
+                bool referenced = true;
              
-                foreach (string s in strNoReferencedAssemblies)
+                foreach (string s in excludedAssemblies)
                 {
                     if (location.Contains(s))
                     {
-                        b = false;
+                        referenced = false;
                         break;
                     }
                 }
-                if (b)
+                if (referenced)
                 {
                     cp.ReferencedAssemblies.Add(location);
                 }
@@ -145,7 +144,7 @@ namespace NVEngine.Tools
             cp.CompilerOptions = "/target:library /optimize";
             #endregion
             // All compiler errors are thrown together, one per line of the message.
-            CompilerResults cr = objICodeCompiler.CompileAssemblyFromSource(cp, codes);
+            CompilerResults cr = compiler.CompileAssemblyFromSource(cp, codes);
             #region 错误处理
             if (cr.Errors.HasErrors)
             {
@@ -159,8 +158,7 @@ namespace NVEngine.Tools
             }
             #endregion
 
-            Assembly objAssembly = cr.CompiledAssembly;
-            return objAssembly;
+            return cr.CompiledAssembly;
         }
 
 
@@ -199,19 +197,19 @@ namespace NVEngine.Tools
         /// 添加类型缓存，若类型已缓存，则新的类型将覆盖已缓存的类型。
         /// </summary>
         /// <param name="type"></param>
-        /// <param name="type_"></param>
-        public static void SetCacheType(string type, Type type_)
+        /// <param name="cachedType"></param>
+        public static void SetCacheType(string type, Type cachedType)
         {
             lock (TypeCaches)
             {
                 Type t = TypeCaches[type] as Type;
                 if (t == null)
                 {
-                    TypeCaches.Add(type, type_);
+                    TypeCaches.Add(type, cachedType);
                 }
                 else
                 {
-                    TypeCaches[type] = type_;
+                    TypeCaches[type] = cachedType;
                 }
             }
         }
@@ -232,8 +230,8 @@ namespace NVEngine.Tools
         {
             // "…/Order.asmx" gives "Order"; a URL ending in '/' gives an empty string.
             string[] parts = wsUrl.Split('/');
-            string[] pps = parts[parts.Length - 1].Split('.');
-            return pps[0];
+            string[] nameParts = parts[parts.Length - 1].Split('.');
+            return nameParts[0];
         }
         /// <summary>
         /// 动态编译WebService并返回类型的编译程序集
@@ -314,8 +312,7 @@ namespace NVEngine.Tools
                 throw new Exception(errors.ToString());
             }
             #region 生成程序集
-            Assembly asm = cr.CompiledAssembly;
-            return asm;
+            return cr.CompiledAssembly;
             #endregion
         }
 
@@ -385,7 +382,7 @@ namespace NVEngine.Tools
             }
             return null;
         }
-        #endregion ========================================
+        #endregion
 
     }
     #endregion

@@ -44,7 +44,6 @@ namespace NVEngine.Tools
         private static bool DefaultCache = NewTools.GetAppWebConfig("DefaultCache", false).Equals("true");
         public static bool ProcessSqlStr(string sql)
         {
-            bool result = true;
             if (sql.IndexOf("select ") != 0 && sql.IndexOf("from ") != 0)
             {
                 return false;
@@ -53,10 +52,10 @@ namespace NVEngine.Tools
             {
                 if (sql.IndexOf(s) > -1) return false;
             }
-            for (Match tabNameMatc = TabNameRegex.Match(sql); tabNameMatc.Success; tabNameMatc = tabNameMatc.NextMatch())
+            for (Match tabNameMatch = TabNameRegex.Match(sql); tabNameMatch.Success; tabNameMatch = tabNameMatch.NextMatch())
             {
-                string pnCode = tabNameMatc.Groups[2].Value;
-                string[] tabNames = pnCode.Split(',');
+                string tableList = tabNameMatch.Groups[2].Value;
+                string[] tabNames = tableList.Split(',');
                 for (int i = 0, len = tabNames.Length; i < len; i++)
                 {
                     string tabName = Regex.Split(tabNames[i].Trim(), @"\s+")[0];
@@ -64,7 +63,7 @@ namespace NVEngine.Tools
                         return false;
                 }
             }
-            return result;
+            return true;
         }
         public static List<string> CacheKeys
         {
@@ -124,8 +123,8 @@ namespace NVEngine.Tools
                 }
             }
             sql = sql.Replace("0x", "0 x").Replace(";", "；");
-            string ssql = sql.ToLower();
-            if (ProcessSqlStr(ssql))
+            string lowerSql = sql.ToLower();
+            if (ProcessSqlStr(lowerSql))
             {
                 #region 查询优化处理
                 try { 
@@ -149,7 +148,7 @@ namespace NVEngine.Tools
                             sql = sql.Replace(topMatch.Groups[0].Value, "select top " + defaultTop);
                     }
                 }
-                if (mysql && ssql.IndexOf("getdate()") > 0)
+                if (mysql && lowerSql.IndexOf("getdate()") > 0)
                 {
                     string getdatestr = string.Format("'{0}'", DateTime.Now.ToString("yyyy-MM-dd HH:mm:00"));
                     sql = sql.Replace("getdate()", getdatestr);

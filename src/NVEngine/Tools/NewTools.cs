@@ -172,7 +172,7 @@ namespace NVEngine.Tools
         }
 
         /// <summary>
-        /// web.cofnig 设置配置
+        /// web.config 设置配置
         /// </summary>
         /// <param name="key"></param>
         /// <param name="newValue"></param>
@@ -278,33 +278,32 @@ namespace NVEngine.Tools
             System.Data.DataTable dt = new System.Data.DataTable();
             ProcSection proc = DbSession.Default.FromProc("PageView");
 
-            string providerto = IXTEZO.Utls.MQuery.GetProviderName();
+            string provider = IXTEZO.Utls.MQuery.GetProviderName();
             // For MySQL, [name] identifiers are rewritten as `name` and the procedure parameters
             // have no '@' prefix; the key field and total-record flag are sent only to the other
             // provider.
-            if (providerto.Equals("mysql"))
+            if (provider.Equals("mysql"))
             {
-                System.Text.RegularExpressions.Regex reg_mqury = new System.Text.RegularExpressions.Regex(@"(\[)(\w+)(\])");
+                System.Text.RegularExpressions.Regex bracketRegex = new System.Text.RegularExpressions.Regex(@"(\[)(\w+)(\])");
 
                 if (Fields.IndexOf("[") > -1)
                 {
-                    Fields = reg_mqury.Replace(Fields, "`$2`");
+                    Fields = bracketRegex.Replace(Fields, "`$2`");
                 }
 
                 if (SQLWhere.IndexOf("[") > -1)
                 {
-                    SQLWhere = reg_mqury.Replace(SQLWhere, "`$2`");
+                    SQLWhere = bracketRegex.Replace(SQLWhere, "`$2`");
                 }
 
                 if (Order.IndexOf("[") > -1)
                 {
-                    Order = reg_mqury.Replace(Order, "`$2`");
+                    Order = bracketRegex.Replace(Order, "`$2`");
                 }
 
                 if (tbname.IndexOf("[") > -1)
                 {
-                    string tmporder = tbname.TrimStart('[');
-                    tbname = tmporder.TrimEnd(']');
+                    tbname = tbname.TrimStart('[').TrimEnd(']');
                 }
 
 
@@ -384,21 +383,21 @@ namespace NVEngine.Tools
                 // "__ixtezo_cache_".
                 string cachekey = TableName.ToLower().Replace("vw_", string.Empty).Replace("tb", string.Empty);
 
-                string cachkeyme = "__ixtezo_cache_" + cachekey;
+                string cachePrefix = "__ixtezo_cache_" + cachekey;
                 System.Collections.IDictionaryEnumerator caches = System.Web.HttpRuntime.Cache.GetEnumerator();
-                System.Collections.Generic.List<string> removekies = new System.Collections.Generic.List<string>();
+                System.Collections.Generic.List<string> removeKeys = new System.Collections.Generic.List<string>();
                 // Keys are collected first and removed afterwards, so the cache is never changed
                 // while it is being enumerated.
                 while (caches.MoveNext())
                 {
                     string k = caches.Key.ToString().ToLower();
-                    if (k.Contains(cachekey) || k.StartsWith(cachkeyme))
+                    if (k.Contains(cachekey) || k.StartsWith(cachePrefix))
                     {
-                        removekies.Add(caches.Key.ToString());
+                        removeKeys.Add(caches.Key.ToString());
                     }
                 }
 
-                foreach (string key in removekies)
+                foreach (string key in removeKeys)
                 {
                     System.Web.HttpRuntime.Cache.Remove(key);
                 }
@@ -700,28 +699,28 @@ namespace NVEngine.Tools
         /// <summary>
         /// URL转换，即把系统的物理地址，转换为相对URL 
         /// </summary>
-        /// <param name="imagesurl1"></param>
+        /// <param name="path"></param>
         /// <returns></returns>
-        public static string UrlConvertor(string imagesurl1)
+        public static string UrlConvertor(string path)
         {
             HttpContext current = HttpContext.Current;  //得到HttpContext当前请求对象
             string appPath = current.Server.MapPath("~/");    //输出网站物理目录
             // The path must start with the application's physical root; the root is cut off by
             // length only and backslashes become '/'.
-            if (imagesurl1.Length < appPath.Length)
+            if (path.Length < appPath.Length)
             {
                 return "/";
             }
-            string strtemp = imagesurl1.Substring(appPath.Length);    //imagesurl1长度 -appPath.Length长度
+            string strtemp = path.Substring(appPath.Length);    //path长度 -appPath.Length长度
             strtemp = strtemp.Replace("\\", "/");  //替换
             return "/" + strtemp;
         }
 
-        public static string UrlConvertOrLocal(string imagesurl1)
+        public static string UrlConvertOrLocal(string path)
         {
             HttpContext current = HttpContext.Current;  //得到HttpContext当前请求对象
             string appPath = current.Server.MapPath("~/");    //输出网站物理目录
-            string strtemp = appPath + imagesurl1.Replace("/", "/");
+            string strtemp = appPath + path;
             return strtemp;
         }
 
