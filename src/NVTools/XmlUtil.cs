@@ -200,7 +200,7 @@ namespace NVTools
 
 
         /// <summary>
-        /// 执行Selece 返回DataView
+        /// 执行Select 返回DataView
         /// </summary>
         /// <param name="where"></param>
         /// <param name="order"></param>
@@ -223,7 +223,7 @@ namespace NVTools
             return dv;
         }
         /// <summary>
-        /// 执行Selece 返回第一个对象
+        /// 执行Select 返回第一个对象
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="where"></param>

@@ -66,17 +66,17 @@ namespace IXTEZO.Updata
             Context = HttpContext.Current;
             // Only the newest row of tbUpdateRecord is read. Restoring is set up only when its Xml
             // column holds text containing "Backup"; otherwise both versions stay empty.
-            DataTable d = DbSession.Default.FromSql("select top 1 * from tbUpdateRecord order by UpdateTime desc").ToDataTable();
-            if (d != null && d.Rows.Count > 0)
+            DataTable table = DbSession.Default.FromSql("select top 1 * from tbUpdateRecord order by UpdateTime desc").ToDataTable();
+            if (table != null && table.Rows.Count > 0)
             {
-                if (!string.IsNullOrEmpty(Xml = d.Rows[0]["Xml"].ToString()) && Xml.Contains("Backup"))
+                if (!string.IsNullOrEmpty(Xml = table.Rows[0]["Xml"].ToString()) && Xml.Contains("Backup"))
                 {
-                    _CurVersion = d.Rows[0]["UpdateVersion"].ToString();
-                    _BeforeVersion = d.Rows[0]["CurVersion"].ToString();
+                    _CurVersion = table.Rows[0]["UpdateVersion"].ToString();
+                    _BeforeVersion = table.Rows[0]["CurVersion"].ToString();
                     // BeforeVersion was assigned on the line above, so it is already filled here.
                     // For example, previous version "2.1" gives "_version_2-1" followed by
                     // UpdateTime formatted as "_yyyyMMddHH".
-                    CurDate = "_version_" + BeforeVersion.Replace(".", "-") + ((DateTime)d.Rows[0]["UpdateTime"]).ToString("_yyyyMMddHH");
+                    CurDate = "_version_" + BeforeVersion.Replace(".", "-") + ((DateTime)table.Rows[0]["UpdateTime"]).ToString("_yyyyMMddHH");
                 }
             }
             // A previous version containing "av" is dropped, which makes IsBeforeVersion false.
@@ -103,10 +103,10 @@ namespace IXTEZO.Updata
             LocDirectory = Context.Server.MapPath("~/");
             //备份文件夹目录
             string NewReductionFile = ReductionFile + BeforeVersion.Replace(".", "_") + "_To_" + CurVersion.Replace(".", "_");
-            string abosltePath = Context.Server.MapPath(NewReductionFile).TrimEnd('\\') + "\\";
+            string absolutePath = Context.Server.MapPath(NewReductionFile).TrimEnd('\\') + "\\";
             NewTools.GetAppWebConfig("ReductionExists", false);
-            if (!Directory.Exists(abosltePath))
-                Directory.CreateDirectory(abosltePath);
+            if (!Directory.Exists(absolutePath))
+                Directory.CreateDirectory(absolutePath);
             int i = -1;
             try
             {
@@ -120,19 +120,19 @@ namespace IXTEZO.Updata
                     // Any path containing \manager\ (in any case) is redirected to the configured
                     // override folder, so that copy is the one restored.
                     string newPath = MANAGER.Replace(LocDirectory + attr[2], overridemanagerpath);
-                    bool pEerror = File.Exists(newPath);//判断是后台权限文件
+                    bool liveFileExists = File.Exists(newPath);//判断是后台权限文件
                     // An empty backup path marks a file the update added. Its live copy is moved
                     // to .bak and nothing is put in its place.
                     if (string.IsNullOrEmpty(backupFile))
                     {//新增文件
-                        if (pEerror)
+                        if (liveFileExists)
                         {
-                            string filePath = abosltePath + attr[0] + ".bak";
-                            int withIndex = filePath.LastIndexOf('\\');
+                            string filePath = absolutePath + attr[0] + ".bak";
+                            int slashIndex = filePath.LastIndexOf('\\');
                             //不存在目录就创建
-                            if (withIndex > 0)
+                            if (slashIndex > 0)
                             {
-                                string filePathDir = filePath.Substring(0, withIndex + 1);
+                                string filePathDir = filePath.Substring(0, slashIndex + 1);
                                 if (!Directory.Exists(filePathDir))
                                     Directory.CreateDirectory(filePathDir);
                             }
@@ -150,14 +150,14 @@ namespace IXTEZO.Updata
                     // untouched.
                     if (File.Exists(backupFile))
                     {
-                        if (pEerror)
+                        if (liveFileExists)
                         {//判断是后台权限文件
-                            string filePath = abosltePath + attr[0] + ".bak";
-                            int withIndex = filePath.LastIndexOf('\\');
+                            string filePath = absolutePath + attr[0] + ".bak";
+                            int slashIndex = filePath.LastIndexOf('\\');
                             //不存在目录就创建
-                            if (withIndex > 0)
+                            if (slashIndex > 0)
                             {
-                                string filePathDir = filePath.Substring(0, withIndex + 1);
+                                string filePathDir = filePath.Substring(0, slashIndex + 1);
                                 if (!Directory.Exists(filePathDir))
                                     Directory.CreateDirectory(filePathDir);
                             }

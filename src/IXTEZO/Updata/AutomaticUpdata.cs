@@ -301,15 +301,15 @@ namespace IXTEZO.Updata
             try
             {
                 string[] update;
-                string scrPath, desPath;
+                string srcPath, desPath;
                 int index;
                 string file;
                 //这里在新的目录生成一个单独的文件，需要从更新目录覆盖替换
                 foreach (var file_ in UpdateFiles)
                 {
                     update = file_.Value;
-                    scrPath = LocDirectory + update[1];
-                    if (File.Exists(scrPath))
+                    srcPath = LocDirectory + update[1];
+                    if (File.Exists(srcPath))
                     {
                         desPath = LocDirectory + update[2];
                         desPath = MANAGER.Replace(desPath, overridemanagerpath);
@@ -322,7 +322,7 @@ namespace IXTEZO.Updata
                                 Directory.CreateDirectory(file);
                             }
                         }
-                        File.Copy(scrPath, desPath, true);
+                        File.Copy(srcPath, desPath, true);
                     }
                 }
             }
@@ -343,11 +343,9 @@ namespace IXTEZO.Updata
             if (automaticUpdata != null && !automaticUpdata.UpdateAfter()) return false;
             //记录修改记录
             SerializableDictionary<string, string[]> updateFiles = new SerializableDictionary<string, string[]>();
-            string[] arra;
             foreach (var file_ in UpdateFiles)
             {
-                arra = file_.Value;
-                updateFiles.Add(file_.Key, arra);
+                updateFiles.Add(file_.Key, file_.Value);
             }
             string xml = string.Empty;
             int index = 0;
@@ -382,21 +380,21 @@ namespace IXTEZO.Updata
                 }
                 if (!string.IsNullOrEmpty(sql_alter_xml))
                 {
-                    string scrPath = IOUtls.GetMapPath("~/updata.sql");
-                    string[] _soreInfo = ComUtls.SplitByEnter(sql_alter_xml);
-                    if (_soreInfo != null)
+                    string sqlLogPath = IOUtls.GetMapPath("~/updata.sql");
+                    string[] statements = ComUtls.SplitByEnter(sql_alter_xml);
+                    if (statements != null)
                     {
-                        foreach (var sql_alter_xml_ in _soreInfo)
+                        foreach (var statement in statements)
                         {
-                            sql_alter_xml = sql_alter_xml_.Trim();
+                            sql_alter_xml = statement.Trim();
                             if (!string.IsNullOrEmpty(sql_alter_xml))
                             {
-                                using (StreamWriter sw = new StreamWriter(scrPath, true, Encoding.UTF8))
+                                using (StreamWriter sw = new StreamWriter(sqlLogPath, true, Encoding.UTF8))
                                 {
                                     sw.Write("执行SQL:------------\r\n" + sql_alter_xml);
                                 }
                                 DbSession.Default.FromSql(sql_alter_xml).Execute();
-                                using (StreamWriter sw = new StreamWriter(scrPath, true, Encoding.UTF8))
+                                using (StreamWriter sw = new StreamWriter(sqlLogPath, true, Encoding.UTF8))
                                 {
                                     sw.Write("执行SQL成功-------------\r\n");
                                 }
@@ -501,12 +499,12 @@ namespace IXTEZO.Updata
                         if (index > 0)
                         {
                             index += version.Length;
-                            string cursor, scrPath, desPath;
+                            string cursor, srcPath, desPath;
                             bool allowbackup; string normalizedcursor;
                             foreach (var file in files)
                             {
                                 cursor = file.Substring(index);
-                                scrPath = LocDirectory + cursor;
+                                srcPath = LocDirectory + cursor;
                                 if (noupdate.Count > 0)
                                 {
                                     allowbackup = true;
@@ -526,9 +524,9 @@ namespace IXTEZO.Updata
                                 }
                                 string updatePath = NewTools.Replace_(file, LocDirectory, "");
                                 //旧文件可能不是只替换一次，所以更新类型设置为文件，使用原名称去替换，而不是旧名称去替换新文件，这样会使同一个文件无法多次更新
-                                string[] update = new string[] { cursor, updatePath, NewTools.Replace_(scrPath, LocDirectory, ""), "" };
+                                string[] update = new string[] { cursor, updatePath, NewTools.Replace_(srcPath, LocDirectory, ""), "" };
                                 //可能旧文件不存在,就不需要备份
-                                desPath = MANAGER.Replace(scrPath, overridemanagerpath);
+                                desPath = MANAGER.Replace(srcPath, overridemanagerpath);
                                 if (File.Exists(desPath))
                                 {
                                     var newpath = LocCurBackup + cursor + ".bak";
@@ -605,23 +603,23 @@ namespace IXTEZO.Updata
             try
             {
                 string[] update;
-                string scrPath, desPath, delPath;
+                string srcPath, desPath, delPath;
                 foreach (var file in UpdateFiles)
                 {
                     update = file.Value;
-                    scrPath = update[3];
-                    if (!string.IsNullOrEmpty(scrPath))
+                    srcPath = update[3];
+                    if (!string.IsNullOrEmpty(srcPath))
                     {
-                        scrPath = LocDirectory + scrPath;
+                        srcPath = LocDirectory + srcPath;
                         desPath = LocDirectory + update[2];
-                        if (File.Exists(scrPath))
+                        if (File.Exists(srcPath))
                         {
                             desPath = MANAGER.Replace(desPath, overridemanagerpath);
                             if (File.Exists(desPath))
                             {
                                 File.Delete(desPath);
                             }
-                            File.Move(scrPath, desPath);
+                            File.Move(srcPath, desPath);
                         }
                     }
                     else
@@ -711,10 +709,10 @@ namespace IXTEZO.Updata
                 if (updata.NextVersion != null && updata.NextVersion.Count > 0)
                 {
                     updata.SetCurUpdata(updata.NextVersion[0]);
-                    bool upd = false;
+                    bool updated = false;
                     try
                     {
-                        upd = updata.Update();
+                        updated = updata.Update();
                         Log.Info("updata.Update()");
                     }
                     catch (Exception e)
@@ -723,7 +721,7 @@ namespace IXTEZO.Updata
                     }
                     try
                     {
-                        if (!upd)
+                        if (!updated)
                         {
                             updata.Reduction();
                             Log.Info("updata.Reduction()");
@@ -733,7 +731,7 @@ namespace IXTEZO.Updata
                     {
                         Log.Error(e);
                     }
-                    if (upd)
+                    if (updated)
                     {
                         version = updata.NextVersion[0].Version;
                         Log.Info("automaticupdata:" + version);
@@ -785,38 +783,38 @@ namespace IXTEZO.Updata
                 try
                 {
                     string str = "User-agent: * \r\nDisallow: / ";
-                    string filename2 = IOUtls.GetMapPath("~/robots.txt");
-                    string filenamebak = filename2.Replace("robots.txt", "robots.txt.bak");//bak档只能存在版面顶端domain404不允许收录
-                    bool flag1 = !NewTools.GetAppWebConfig("OverWriteRobots").Equals("false");
-                    if (flag1 && File.Exists(filename2))
+                    string robotsFile = IOUtls.GetMapPath("~/robots.txt");
+                    string robotsBackup = robotsFile.Replace("robots.txt", "robots.txt.bak");//bak档只能存在版面顶端domain404不允许收录
+                    bool overwriteRobots = !NewTools.GetAppWebConfig("OverWriteRobots").Equals("false");
+                    if (overwriteRobots && File.Exists(robotsFile))
                     {
                         if (dm.Contains(".vendor") || dm.Contains("localhost")
                             || new Regex(@"^\d[\d.]+\d$").Match(dm.Trim()).Success)
                         {
-                            if (!File.Exists(filenamebak))
+                            if (!File.Exists(robotsBackup))
                             {
-                                string st = IOUtls.ReadFile(filename2).ToLower();
+                                string st = IOUtls.ReadFile(robotsFile).ToLower();
                                 if (!st.Contains("disallow: / ") && !st.EndsWith("disallow: /")
                                     && !st.Contains("disallow: /\r\n"))
                                 {
-                                    File.Copy(filename2, filenamebak, true);
-                                    IOUtls.WriteFile(filename2, str);
+                                    File.Copy(robotsFile, robotsBackup, true);
+                                    IOUtls.WriteFile(robotsFile, str);
                                 }
                             }
                         }
                         else
                         {
-                            string st = IOUtls.ReadFile(filename2).ToLower();
+                            string st = IOUtls.ReadFile(robotsFile).ToLower();
                             if (st.Contains("disallow: / ") || st.EndsWith("disallow: /")
                                 || st.Contains("disallow: /\r\n"))
                             {
-                                if (File.Exists(filenamebak))
+                                if (File.Exists(robotsBackup))
                                 {
-                                    File.Copy(filenamebak, filename2, true);
+                                    File.Copy(robotsBackup, robotsFile, true);
                                 }
                                 else
                                 {
-                                    IOUtls.WriteFile(filename2, "User-agent: *\r\nDisallow: /Manager/\r\nDisallow: /User/\r\nDisallow: /UserControls/\r\nDisallow: /Config/\r\nDisallow: /Css/\r\nDisallow: /JS/\r\nDisallow: /API/\r\nDisallow: /Component/\r\nDisallow: /IXTEZOEditor/\r\nDisallow: /Template/\r\nDisallow: /Skins/\r\nDisallow: /Plug/");
+                                    IOUtls.WriteFile(robotsFile, "User-agent: *\r\nDisallow: /Manager/\r\nDisallow: /User/\r\nDisallow: /UserControls/\r\nDisallow: /Config/\r\nDisallow: /Css/\r\nDisallow: /JS/\r\nDisallow: /API/\r\nDisallow: /Component/\r\nDisallow: /IXTEZOEditor/\r\nDisallow: /Template/\r\nDisallow: /Skins/\r\nDisallow: /Plug/");
                                 }
                             }
                             NewTools.SetAppWebConfig("OverWriteRobots", "false");
@@ -851,9 +849,9 @@ namespace IXTEZO.Updata
             {
                 try
                 {
-                    var hatchSelect = DbSession.Default.FromProc("CreatView");
-                    hatchSelect.AddInputParameter("isCreat", DbType.Int32, 2);
-                    hatchSelect.Execute();
+                    var createView = DbSession.Default.FromProc("CreatView");
+                    createView.AddInputParameter("isCreat", DbType.Int32, 2);
+                    createView.Execute();
                 }
                 catch (Exception e)
                 {
@@ -931,9 +929,9 @@ end;
                     table.Dispose();
                     if (msgs.Length > 0)
                     {
-                        string scrPath = IOUtls.GetMapPath("/updata.sql");
+                        string sqlLogPath = IOUtls.GetMapPath("/updata.sql");
                         
-                        using (StreamWriter sw = new StreamWriter(scrPath, true, Encoding.UTF8))
+                        using (StreamWriter sw = new StreamWriter(sqlLogPath, true, Encoding.UTF8))
                         {
                             sw.Write("需要执行的SQL:------------\r\n" + msgs.ToString());
                         }
